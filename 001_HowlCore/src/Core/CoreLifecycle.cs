@@ -1,0 +1,12 @@
+namespace Howl.Core;
+
+public enum LifecyclePhase {
+    Unknown, Off, ServiceStarting, ServiceStopped,
+    CoreStarting, CoreRunning, CoreReloading,
+    CoreRestarting, CoreRestartFailed, Stopping,
+}
+public enum LifecycleCause {
+    None, UserStart, UserStop, PlannedReload,
+    CoreUnexpectedExit, CrashRetry, CrashRetryExhausted,
+    ServiceStarting, ServiceStopped, ClockInvalid, Unknown,
+}

@@ -1,0 +1,46 @@
+using System.Text.Json;
+
+namespace Howl.Core;
+
+/// <summary>Reducer state for a fail-closed Core lifecycle session.</summary>
+public sealed record RecoverySnapshot(
+    LifecyclePhase Phase,
+    LifecycleCause Cause,
+    int? ExitCode,
+    int UnexpectedExits,
+    int CoreRestarts,
+    int RecoveryAttempts,
+    int ConfirmedRecoveries,
+    bool SelectedRequestRecovered,
+    long? FailureToDetectionMs,
+    long? DetectionToReserveMs,
+    long? ReserveToSelectedSuccessMs,
+    long? FailureToSelectedSuccessMs,
+    long? ProcessRestartMs,
+    long? PendingMs)
+{
+    /// <summary>
+    /// Serializes only the closed reducer record. It deliberately excludes request
+    /// ids, paths, command lines, logs and other payloads even if callers add data.
+    /// </summary>
+    public string ToSafeJson()
+    {
+        return JsonSerializer.Serialize(this with
+        {
+            Phase = Enum.IsDefined(Phase) ? Phase : LifecyclePhase.Running,
+            Cause = Enum.IsDefined(Cause) ? Cause : LifecycleCause.Unknown,
+            UnexpectedExits = Math.Clamp(UnexpectedExits, 0, 1_000_000),
+            CoreRestarts = Math.Clamp(CoreRestarts, 0, 1_000_000),
+            RecoveryAttempts = Math.Clamp(RecoveryAttempts, 0, 1_000_000),
+            ConfirmedRecoveries = Math.Clamp(ConfirmedRecoveries, 0, 1_000_000),
+            FailureToDetectionMs = Nonnegative(FailureToDetectionMs),
+            DetectionToReserveMs = Nonnegative(DetectionToReserveMs),
+            ReserveToSelectedSuccessMs = Nonnegative(ReserveToSelectedSuccessMs),
+            FailureToSelectedSuccessMs = Nonnegative(FailureToSelectedSuccessMs),
+            ProcessRestartMs = Nonnegative(ProcessRestartMs),
+            PendingMs = Nonnegative(PendingMs),
+        });
+    }
+
+    private static long? Nonnegative(long? value) => value is >= 0 ? value : null;
+}

@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace Howl.Core;
+
+public sealed class ServiceReliabilityException(ReliabilityStatus status, string message) : InvalidOperationException(message) { public ReliabilityStatus Status { get; } = status; }

@@ -1,0 +1,4 @@
+namespace Howl.Core;
+
+/// <summary>Zero-based text range in a string.</summary>
+public readonly record struct TextSpan(int Start, int Length);

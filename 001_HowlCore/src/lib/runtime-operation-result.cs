@@ -1,0 +1,3 @@
+namespace Howl.Core;
+
+public sealed record RuntimeOperationResult(int Delay = 0, bool Selected = false);
