@@ -224,7 +224,7 @@ public static class AppEventLog
         };
     }
 
-    static string ReadShared(string path)
+    internal static string ReadShared(string path)
     {
         try
         {

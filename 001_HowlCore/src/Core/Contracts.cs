@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 namespace Howl.Core;
 public enum WatchdogHealthAction { Wait, Healthy, Recover }
 
-public enum BoundedProbeStatus { Completed, Unavailable }
-
 public enum ConnectivityEvidenceKind {
     SelectedResponded, SystemChecksFailed, SelectedChecksFailed,
     MultipleChecksFailed, NoNetwork, Inconclusive,
@@ -15,6 +13,7 @@ public enum HealthCause {
     None, NoNetwork, SelectedRequestsFailed, SystemNameResolution,
     HttpsRequestFailed, TlsHandshakeFailed, ProbeUnavailable,
     UnsupportedExit, ProfileInvalid, EvidenceExpired, UnsupportedService,
+    ProxyAddress, SystemFirewall,
 }
 
 public enum HealthFinding { Unknown, Success, Failure, Unavailable }
@@ -25,6 +24,7 @@ public enum HealthState {
     Off, Connecting, Disconnecting, Checking, Available, Recovering,
     NoNetwork, RequestsFailed, Partial, CheckUnavailable,
     ProfileProblem, Unverified,
+    StaleTraffic, CurrentTrafficIssue, Degraded, Failed,
 }
 
 public interface IAuthenticodeVerifier
@@ -59,11 +59,13 @@ public enum ProbePriority { Active, Recovery, ManualScan, Background }
 
 public enum ReliabilityOperation {
     Probe, ProbeFirst, ProbeRetry, ManualSelect, Select, SeedPreference,
+    RestorePreference, RequireManualSelection,
 }
 
 public enum ReliabilityStatus {
     Unsupported, Accepted, Pending, Completed, Failed,
     Cancelled, Unavailable, Stale, Busy,
+    Running,
 }
 
 public enum ServiceLinkState {
@@ -86,4 +88,20 @@ public enum UpdateFailureCode {
 
 public enum UpdatePreparationStage { Checking, Downloading, Verifying, Ready }
 
-enum UpdatePublisherMode { UnsignedCompatibility, PinnedPublisher }
+enum UpdatePublisherMode { UnsignedCompatibility, PinnedPublisher, Disabled }
+
+public enum TunnelState { Disconnected, Connecting, Connected, Disconnecting }
+
+public enum ConnectionProbeState {
+    Queued, Checking, Retrying, RetryWaiting, Working, NoReply, Failed,
+    Cancelled, NotChecked,
+}
+
+public enum ConnectionProbeIssue { None, RequestDidNotStop, Deadline }
+
+public enum SubscriptionFallbackReason { None, InvalidProfile, HttpError, Network }
+
+/// <summary>What imported text turned out to be: a Howl subscription token; a share link or pasted profile; a config fetched from a URL.</summary>
+public enum ImportKind { Howl, EditableProfile, ForeignConfig }
+
+public enum NodeReach { Unknown, AddressAnswers, AddressSilent }

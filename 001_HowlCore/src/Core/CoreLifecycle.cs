@@ -4,6 +4,7 @@ public enum LifecyclePhase {
     Unknown, Off, ServiceStarting, ServiceStopped,
     CoreStarting, CoreRunning, CoreReloading,
     CoreRestarting, CoreRestartFailed, Stopping,
+    Repairing,
 }
 public enum LifecycleCause {
     None, UserStart, UserStop, PlannedReload,

@@ -72,8 +72,8 @@ public sealed class RecoveryDiagnostics
                 _off = true;
             }
             else if (phase == LifecyclePhase.ServiceStopped) InvalidateLocked();
-            if (phase is LifecyclePhase.CoreStopping or LifecyclePhase.CoreRestarting or
-                LifecyclePhase.Repairing or LifecyclePhase.Restarting) _recovered = false;
+            if (phase is LifecyclePhase.Stopping or LifecyclePhase.CoreRestarting or
+                LifecyclePhase.Repairing or LifecyclePhase.CoreRestarting) _recovered = false;
             if (phase == LifecyclePhase.CoreRestarting) _restartAt = now;
             if (phase == LifecyclePhase.CoreRunning && _restartAt is { } start && now is { } end)
             {

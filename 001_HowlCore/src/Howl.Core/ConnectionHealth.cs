@@ -63,10 +63,10 @@ public static class ConnectionHealth
             || evidence.OldTraffic;
         var systemCause = evidence.SystemDns == HealthFinding.Failure
             ? HealthCause.SystemNameResolution
-            : evidence.SystemCause is HealthCause.ProxyAddress or HealthCause.TlsHandshake
+            : evidence.SystemCause is HealthCause.ProxyAddress or HealthCause.TlsHandshakeFailed
                 or HealthCause.SystemFirewall
                 ? evidence.SystemCause
-                : HealthCause.SystemHttp;
+                : HealthCause.HttpsRequestFailed;
         var systemFailed = evidence.SystemDns == HealthFinding.Failure || evidence.SystemHttp == HealthFinding.Failure;
         if (evidence.SelectedExit == HealthFinding.Success)
             return systemFailed

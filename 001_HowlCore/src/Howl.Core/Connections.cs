@@ -87,6 +87,6 @@ public sealed record ConnectionCheckList(IReadOnlyList<ConnectionCheckTarget> Ta
 public sealed record ConnectionProbeUpdate(string Name, ConnectionProbeState State, int DelayMs = 0, int Attempt = 0,
     DateTimeOffset? CheckedAt = null, DateTimeOffset? StartedAt = null, TimeSpan? Timeout = null,
     ConnectionProbeIssue Issue = ConnectionProbeIssue.None) {
-    public bool Finished => State is ConnectionProbeState.Ok or ConnectionProbeState.Slow or ConnectionProbeState.Timeout
-        or ConnectionProbeState.Unknown or ConnectionProbeState.Error;
+    public bool Finished => State is ConnectionProbeState.Working or ConnectionProbeState.NoReply or ConnectionProbeState.Failed
+        or ConnectionProbeState.Cancelled or ConnectionProbeState.NotChecked;
 }

@@ -992,7 +992,7 @@ public sealed class HowlController
                   Settings.SelectedProfileId == profile && session ==
                       (ViaService ? _remoteReliability?.Snapshot.Session
                                   : _portableReliability?.Session));
-        PreferenceNotSaved = result != PreferenceWriteResult.Committed;
+        PreferenceNotSaved = result != PreferenceWriteResult.Saved;
         if (PreferenceNotSaved) return;
         var preference = SelectionPreferences.Read(profile,
             "Howl").Preference;

@@ -103,7 +103,7 @@ public sealed class PreferredReturnPolicy
         }
         long stable = Math.Max(0, Math.Min(cur, pref) - _stableSince.Value);
         bool decided = _samples >= _minimumSamples && stable >= _stableMs;
-        return new(decided ? PreferredReturnDecision.ReadyForManualReturn : PreferredReturnDecision.Ineligible,
+        return new(decided ? PreferredReturnDecision.Eligible : PreferredReturnDecision.Ineligible,
             decided ? PreferredReturnReason.None : PreferredReturnReason.NotStable, _samples, stable);
     }
 

@@ -28,8 +28,8 @@ public sealed class ProbeCoordinator
             else
             {
                 if (_waiting.Count >= 64 ||
-                    (priority != ProbePriority.Critical && _waiting.Count(
-                        item => item.Priority != ProbePriority.Critical) >= 62))
+                    (priority != ProbePriority.Active && _waiting.Count(
+                        item => item.Priority != ProbePriority.Active) >= 62))
                     throw new ProbeAdmissionBusyException();
 
                 _waiting.Add(waiter);
@@ -72,13 +72,13 @@ public sealed class ProbeCoordinator
 
     private bool Admits(ProbePriority priority) =>
         _owned < 8 &&
-        (priority == ProbePriority.Critical ||
+        (priority == ProbePriority.Active ||
          _nonActive < 6);
 
     private Waiter Grant(Waiter waiter)
     {
         _owned++;
-        if (waiter.Priority != ProbePriority.Critical) _nonActive++;
+        if (waiter.Priority != ProbePriority.Active) _nonActive++;
         waiter.Lease = new OwnedProbeLease(() => Release(waiter.Priority));
         return waiter;
     }
@@ -117,7 +117,7 @@ public sealed class ProbeCoordinator
         lock (_gate)
         {
             _owned--;
-            if (priority != ProbePriority.Critical) _nonActive--;
+            if (priority != ProbePriority.Active) _nonActive--;
             ready = Drain();
         }
 

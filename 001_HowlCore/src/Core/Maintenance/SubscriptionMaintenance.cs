@@ -454,7 +454,7 @@ public sealed class SubscriptionMaintenance
             if (g.Alive > 0)
             {
                 _suppressed.Remove(protocol);
-                Log($"помогло: {protocol} снова отвечает ({g.Alive}/{g.All})");
+                Log($"помогло: {protocol} снова отвечает ({g.Alive}/{g.Total})");
             }
             else
             {

@@ -39,14 +39,14 @@ public sealed class ServiceClient
         return hello;
     }
     public Task<ServiceResponse> StartAsync(string configJson, bool? watchdogEnabled = null, CancellationToken ct = default)
-        => SendAsync(new ServiceRequest("start", Config: configJson, Watchdog: watchdogEnabled, Lang: Loc.Current), ct);
+        => SendAsync(new ServiceRequest("start", Config: configJson, Flag: watchdogEnabled, Lang: Loc.Current), ct);
     public Task<ServiceResponse> StartAttemptAsync(string config, bool watchdog, string id, long expires, CancellationToken ct)
-        => SendAsync(new ServiceRequest("start", Config: config, Watchdog: watchdog, Lang: Loc.Current) { StartupId = id, StartupExpires = expires }, ct);
+        => SendAsync(new ServiceRequest("start", Config: config, Flag: watchdog, Lang: Loc.Current) { StartupId = id, StartupExpires = expires }, ct);
     /// <summary>Cancels one startup only if that same bounded attempt still holds the transaction.</summary>
     public Task<ServiceResponse> CancelStartupAsync(string id, long expires, CancellationToken ct)
         => SendAsync(new ServiceRequest("cancel-startup") { StartupId = id, StartupExpires = expires }, ct);
-    public Task<ServiceResponse> SetWatchdogAsync(bool enabled, CancellationToken ct = default) => SendAsync(new ServiceRequest("watchdog", Watchdog: enabled), ct);
-    public Task<ServiceResponse> SetKillSwitchAsync(bool enabled, CancellationToken ct = default) => SendAsync(new ServiceRequest("killswitch", Watchdog: enabled), ct);
+    public Task<ServiceResponse> SetWatchdogAsync(bool enabled, CancellationToken ct = default) => SendAsync(new ServiceRequest("watchdog", Flag: enabled), ct);
+    public Task<ServiceResponse> SetKillSwitchAsync(bool enabled, CancellationToken ct = default) => SendAsync(new ServiceRequest("killswitch", Flag: enabled), ct);
     public Task<ServiceResponse> ClearLogsAsync(CancellationToken ct = default) => SendAsync(new ServiceRequest("clearlogs"), ct);
     public Task<ServiceResponse> PrepareUpdateAsync(string version, CancellationToken ct = default)
     {

@@ -27,7 +27,7 @@ public interface IMaintenanceHost
     string ReadRunningConfig();
     Task<IReadOnlyList<PoolEntry>> MeasurePoolAsync(CancellationToken ct);
     Task<string> CurrentTagAsync(CancellationToken ct);
-    Task<(long, long)?> TrafficTotalsAsync(CancellationToken ct);
+    Task<(long Up, long Down)?> TrafficTotalsAsync(CancellationToken ct);
 
     /// <summary>
     /// Record the subscription under Howl state only after <paramref name="raw"/>

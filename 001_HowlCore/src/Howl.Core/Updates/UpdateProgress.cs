@@ -9,6 +9,8 @@ public sealed record UpdatePreparationProgress(
 // A stable, localizable preparation failure.
 public sealed class UpdatePreparationException : InvalidOperationException {
     public UpdateFailureCode Code { get; }
+
+    public UpdatePreparationException(UpdateFailureCode code) : base(UpdateFailures.Message(code)) => Code = code;
 }
 
 public static class UpdateFailures {
@@ -38,8 +40,8 @@ public static class UpdateProgressValidation {
     public static bool IsValid(UpdatePreparationProgress value, string version, UpdatePreparationProgress? previous = null) {
         if (UpdateChecker.ParseVersion(version) is null || value.Version != version || !Enum.IsDefined(value.Stage)
             || value.Bytes < 0 || value.Total < 0 || value.Total > 268_435_456 || value.Bytes > value.Total
-            || ((value.Stage == UpdatePreparationStage.Acquire) != (value.Total == 0))
-            || (value.Stage is UpdatePreparationStage.Verify or UpdatePreparationStage.Replace && value.Bytes != value.Total)) return false;
+            || ((value.Stage == UpdatePreparationStage.Checking) != (value.Total == 0))
+            || (value.Stage is UpdatePreparationStage.Verifying or UpdatePreparationStage.Ready && value.Bytes != value.Total)) return false;
         return previous is null || (value.Stage >= previous.Stage && value.Bytes >= previous.Bytes
             && (previous.Total == 0 || value.Total == previous.Total));
     }

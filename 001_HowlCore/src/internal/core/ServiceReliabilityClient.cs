@@ -335,8 +335,8 @@ public sealed class ServiceReliabilityClient : IClashReliability
         ReliabilityResponse response = await RunAsync(new ReliabilityRequest
         {
             Operation = manual
-                ? ReliabilityOperation.SelectManual
-                : ReliabilityOperation.SelectAuto,
+                ? ReliabilityOperation.ManualSelect
+                : ReliabilityOperation.Select,
             Target = name,
             Group = group,
             Expected = expected
@@ -400,7 +400,7 @@ public sealed class ServiceReliabilityClient : IClashReliability
             CreatedAtMs = Environment.TickCount64
         };
         var submitCommand = new ServiceRequest(
-            "reliability-submit", null, null, null, ServiceChannel.Priority, null, false)
+            "reliability-submit", null, null, null, ServiceProtocol.Version, null, false)
         {
             Reliability = request
         };
@@ -541,7 +541,7 @@ public sealed class ServiceReliabilityClient : IClashReliability
         string command,
         ReliabilityRequest original,
         string token) => new(
-            command, null, null, null, ServiceChannel.Priority, null, false)
+            command, null, null, null, ServiceProtocol.Version, null, false)
     {
         Reliability = new ReliabilityRequest
         {

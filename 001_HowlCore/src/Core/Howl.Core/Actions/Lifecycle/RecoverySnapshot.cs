@@ -27,7 +27,7 @@ public sealed record RecoverySnapshot(
     {
         return JsonSerializer.Serialize(this with
         {
-            Phase = Enum.IsDefined(Phase) ? Phase : LifecyclePhase.Running,
+            Phase = Enum.IsDefined(Phase) ? Phase : LifecyclePhase.CoreRunning,
             Cause = Enum.IsDefined(Cause) ? Cause : LifecycleCause.Unknown,
             UnexpectedExits = Math.Clamp(UnexpectedExits, 0, 1_000_000),
             CoreRestarts = Math.Clamp(CoreRestarts, 0, 1_000_000),

@@ -7,6 +7,8 @@ public sealed class SignatureVerificationException : InvalidOperationException
 {
     public SignatureFailure FailureCode { get; }
 
+    public SignatureVerificationException(SignatureFailure code) : base(Loc.T(Key(code))) => FailureCode = code;
+
     private static string Key(SignatureFailure code) => code switch
     {
         SignatureFailure.NotConfigured => "update_signature_not_configured",

@@ -11,6 +11,7 @@ public static class Branding
     public const string ColorMint = "#19E3B1";
 
     public const string SubscriptionHost = "https://subscriptions.example";
+    public const string UpdateManifestUrl = "https://downloads.example/win/update.json";
 
     public const string SelectorTag = "Howl";
     public const string AutoTag = "auto";
