@@ -357,9 +357,9 @@ public sealed class HowlController
                 ObserveReliability(response);
                 if (response.ReliabilitySupported)
                     await SeedSelectionPreferenceAsync(CancellationToken.None);
-                return TunnelState.Started;
+                return TunnelState.Connected;
             }
-            return TunnelState.Stopped;
+            return TunnelState.Disconnected;
         }
         // Если служба уже использовалась, её недоступность не подменяется
         // тихим переходом на локальное ядро.
@@ -369,7 +369,7 @@ public sealed class HowlController
             return _lastQueried;
         }
         ServiceLink = ServiceLinkState.NotApplicable;
-        return _localCore is { HasExited: false } ? TunnelState.Started : TunnelState.Stopped;
+        return _localCore is { HasExited: false } ? TunnelState.Connected : TunnelState.Disconnected;
     }
 
     /// <summary>
@@ -663,13 +663,12 @@ public sealed class HowlController
     public string ReadLogText(int maxRecords = 0)
     {
         var actions = AppEventLog.Merged(
-            HowlPaths.UserDataDir, 0, chronological: true);
+            HowlPaths.UserDataDir, 0);
 
         if (!ViaService)
-            return AppEventLog.Merged(HowlPaths.UserDataDir, maxRecords,
-                chronological: true);
+            return AppEventLog.Merged(HowlPaths.UserDataDir, maxRecords);
 
-        var core = AppEventLog.Merged(HowlPaths.ServiceDataDir, 0, chronological: true);
+        var core = AppEventLog.Merged(HowlPaths.ServiceDataDir, 0);
         var ordered = (actions + "\n" + core)
             .Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .OrderBy(line => line, StringComparer.Ordinal);
@@ -841,7 +840,7 @@ public sealed class HowlController
         Interlocked.Increment(ref _manualEpoch);
         _portableReliability?.Stop();
         if (ViaService || Settings.ServiceWasUsed ||
-            ServiceLink is ServiceLinkState.Available or ServiceLinkState.Unknown
+            ServiceLink is ServiceLinkState.Connected or ServiceLinkState.Unsupported
                 or ServiceLinkState.Unauthorized or ServiceLinkState.Unavailable)
         {
             try
@@ -857,7 +856,7 @@ public sealed class HowlController
         }
         StopLocal();
         Clash = null;
-        _lastQueried = TunnelState.Stopped;
+        _lastQueried = TunnelState.Disconnected;
     }
 
     /// <summary>Текущий выбор в группе Howl; при автоподборе — выбранный им
@@ -966,7 +965,7 @@ public sealed class HowlController
         foreach (var (name, reach) in await Task.WhenAll(list.Select(async name =>
             endpoints.TryGetValue(name, out var endpoint)
                 ? (name, await NodeReachability.CheckAsync(
-                    endpoint.Host, endpoint.Port, endpoint.Sni, 3000, ct))
+                    endpoint.Host, endpoint.Port, endpoint.Protocol, 3000, ct))
                 : (name, NodeReach.Unknown))))
             result[name] = reach;
         return result;
@@ -987,7 +986,7 @@ public sealed class HowlController
         await clash.SelectCheckedAsync("Howl", name, ct,
             () => Clash == clash, null, true);
         var result = SelectionPreferences.Acknowledge(intent,
-            verifiedCurrent: true,
+            accepted: true,
             () => epoch == Interlocked.Read(ref _manualEpoch) && Clash == clash &&
                   Settings.SelectedProfileId == profile && session ==
                       (ViaService ? _remoteReliability?.Snapshot.Session
@@ -1086,7 +1085,7 @@ public sealed class HowlController
     {
         _remoteReliability ??= new ServiceReliabilityClient(_service, null);
         _remoteReliability.Observe(response);
-        ServiceLink = response.ReliabilitySupported ? ServiceLinkState.Available : ServiceLinkState.Unknown;
+        ServiceLink = response.ReliabilitySupported ? ServiceLinkState.Connected : ServiceLinkState.Unsupported;
         if (Clash is { } clash) clash.Reliability = _remoteReliability;
     }
 

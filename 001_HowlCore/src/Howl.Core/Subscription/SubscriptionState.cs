@@ -68,6 +68,18 @@ public static class SubscriptionState
         finally { try { File.Delete(temporary); } catch { } }
     }
 
+    /// <summary>When the stored copy was received and applied, whether a received copy waits to be applied, and whether the subscription was confirmed empty.</summary>
+    public static SubscriptionStateInfo Info(string directory, string? token)
+    {
+        if (string.IsNullOrEmpty(token)) return new(null, null, false, false);
+        lock (Sync)
+        {
+            var state = Read(directory, token);
+            return new(state.ReceivedAt, state.AppliedAt,
+                state.ReceivedHash is not null && state.ReceivedHash != state.AppliedHash, state.EmptyAt is not null);
+        }
+    }
+
     public static void Receive(string directory, string token, string raw)
     {
         if (SubscriptionProfile.Inspect(raw).Empty)
