@@ -16,7 +16,7 @@ public sealed class SystemHttpProbe
     private readonly HttpMessageHandler? _handler;
     private readonly BoundedProbeRunner _runner;
 
-    static readonly Uri[] Controls =
+    internal static readonly Uri[] Controls =
     [
         new("https://www.gstatic.com/generate_204"),
         new("https://cp.cloudflare.com/generate_204")
