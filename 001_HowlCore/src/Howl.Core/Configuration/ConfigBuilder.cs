@@ -287,7 +287,7 @@ public static class ConfigBuilder {
         EnsureDirectOutbound(root);
     }
 
-    private static void EnsureDirectOutbound(JsonObject root) {
+    internal static void EnsureDirectOutbound(JsonObject root) {
         if (root["outbounds"] is not JsonArray outbounds) { outbounds = new JsonArray(); root["outbounds"] = outbounds; }
         if (outbounds.Any(o => (o as JsonObject)?["tag"]?.GetValue<string>() == "direct")) return;
         outbounds.Add(new JsonObject { ["type"] = "direct", ["tag"] = "direct" });

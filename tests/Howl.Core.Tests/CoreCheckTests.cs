@@ -1,0 +1,26 @@
+using Howl.Core;
+
+namespace Howl.Core.Tests;
+
+public class CoreCheckTests
+{
+    [Fact]
+    public async Task Validator_AcceptsAGoodProfileAndRejectsWhatInspectionOrTheCoreRefuses()
+    {
+        await SubscriptionCoreValidator.CheckAsync(Profiles.Good);
+        await Assert.ThrowsAsync<SubscriptionProfileException>(() =>
+            SubscriptionCoreValidator.CheckAsync(Profiles.Of(("x", "warp-drive", "x.example"))));
+        await Assert.ThrowsAsync<SubscriptionProfileException>(() =>
+            SubscriptionCoreValidator.CheckAsync(Profiles.Good.Replace("\"Howl\"", "\"Main\"")));
+    }
+
+    [Fact]
+    public void Check_RejectionCarriesThePrefixMaintenanceReadsAndTheCoreOutput()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, Profiles.Good.Replace("\"final\":\"Howl\"", "\"final\":\"gone\""));
+        var e = Assert.Throws<InvalidOperationException>(() => CoreCheck.Run(CoreLocator.Find()!, file));
+        Assert.StartsWith("проверка конфигурации", e.Message);
+        Assert.Contains("gone", e.Message);
+    }
+}
