@@ -135,13 +135,24 @@ public sealed class SubscriptionClient
     public async Task<string> FetchSingBoxAsync(string token, CancellationToken ct = default,
         TimeSpan? timeout = null)
     {
+        var raw = await FetchAsync(Branding.SubscriptionUrl(token), UserAgent(), ct, timeout);
+        // Пустой профиль означает, что активной подписки нет.
+        if (SubscriptionProfile.Inspect(raw).Empty) throw new NoActiveSubscriptionException();
+        return raw;
+    }
+
+    /// <summary>The body at <paramref name="url"/> with the same size, UTF-8 and time limits; a profile
+    /// from another provider (<see cref="UniversalImport"/>) is fetched without Howl's User-Agent.</summary>
+    internal async Task<string> FetchAsync(string url, string? userAgent, CancellationToken ct = default,
+        TimeSpan? timeout = null)
+    {
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(timeout ?? TimeSpan.FromSeconds(30));
         var readCt = deadline.Token;
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, Branding.SubscriptionUrl(token));
-            req.Headers.TryAddWithoutValidation("User-Agent", UserAgent());
+            using var req = new HttpRequestMessage(HttpMethod.Get, url);
+            if (userAgent is not null) req.Headers.TryAddWithoutValidation("User-Agent", userAgent);
             using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, readCt);
             resp.EnsureSuccessStatusCode();
             // Подписка обычно занимает единицы килобайт; локальный лимит держит память ограниченной
@@ -161,8 +172,6 @@ public sealed class SubscriptionClient
             string raw;
             try { raw = new System.Text.UTF8Encoding(false, true).GetString(body.ToArray()); }
             catch (System.Text.DecoderFallbackException) { throw new SubscriptionProfileException(); }
-            // Пустой профиль означает, что активной подписки нет.
-            if (SubscriptionProfile.Inspect(raw).Empty) throw new NoActiveSubscriptionException();
             return raw;
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)

@@ -12,6 +12,7 @@ public static class Branding
 
     public const string SubscriptionHost = "https://subscriptions.example";
     public const string UpdateManifestUrl = "https://downloads.example/win/update.json";
+    public const string ExitIpUrl = "https://ip.example/json";
 
     public const string SelectorTag = "Howl";
     public const string AutoTag = "auto";
