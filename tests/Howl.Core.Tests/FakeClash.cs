@@ -11,6 +11,7 @@ sealed class FakeClash : HttpMessageHandler
     public readonly Dictionary<string, (string Type, string Now, string[] All)> Groups = new(StringComparer.Ordinal);
     public readonly List<string> Puts = [];
     public readonly List<string> Measured = [];
+    public readonly Dictionary<string, string> Types = new(StringComparer.Ordinal);
     public string Secret = "s3cret";
 
     public FakeClash(params (string Name, int Delay)[] servers)
@@ -55,7 +56,7 @@ sealed class FakeClash : HttpMessageHandler
     JsonObject Proxies()
     {
         var map = new JsonObject();
-        foreach (var name in Delays.Keys) map[name] = new JsonObject { ["type"] = "VLESS", ["history"] = new JsonArray() };
+        foreach (var name in Delays.Keys) map[name] = new JsonObject { ["type"] = Types.GetValueOrDefault(name, "VLESS"), ["history"] = new JsonArray() };
         foreach (var (name, g) in Groups)
             map[name] = new JsonObject { ["type"] = g.Type, ["now"] = g.Now, ["all"] = new JsonArray(g.All.Select(a => (JsonNode)a).ToArray()) };
         return new JsonObject { ["proxies"] = map };

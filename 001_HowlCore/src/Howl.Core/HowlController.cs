@@ -995,6 +995,8 @@ public sealed class HowlController
         if (PreferenceNotSaved) return;
         var preference = SelectionPreferences.Read(profile,
             "Howl").Preference;
+        if (preference is not null && !ViaService)
+            _portableReliability?.SeedPreference(profile, preference.Target, preference.Revision, null);
         if (preference is not null && ViaService &&
             _remoteReliability is { } remote)
         {

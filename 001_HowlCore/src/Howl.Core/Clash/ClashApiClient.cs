@@ -83,8 +83,16 @@ public sealed class ClashApiClient
             return;
         }
         if (guard?.Invoke() == false) throw new OperationCanceledException();
-        if (await NowAsync(group, ct) != expected) return;
+        await PutIfCurrentAsync(group, name, expected, ct);
+    }
+
+    /// <summary>The PUT itself while <paramref name="group"/> still selects <paramref name="expected"/>, without the attached
+    /// runtime (it is the runtime's own path); false when the group moved on.</summary>
+    internal async Task<bool> PutIfCurrentAsync(string group, string name, string expected, CancellationToken ct)
+    {
+        if (await NowAsync(group, ct) != expected) return false;
         await PutAsync(group, name, ct);
+        return true;
     }
 
     /// <summary>Upload and download totals of the running core; null when unavailable.</summary>

@@ -15,7 +15,7 @@ public sealed class WatchdogHealthPolicy {
         if (snapshot.State == HealthState.Available && snapshot.Scope == HealthScope.SelectedExitResponse) {
             Reset(); return WatchdogHealthAction.Healthy;
         }
-        if (snapshot.State is not (HealthState.Degraded or HealthState.Failed)
+        if (snapshot.State is not (HealthState.Degraded or HealthState.Failed or HealthState.CurrentTrafficIssue or HealthState.StaleTraffic)
             || snapshot.Cause != HealthCause.SelectedRequestsFailed) { Reset(); return WatchdogHealthAction.Wait; }
         if (snapshot.ObservedAtMs <= _lastSample) return WatchdogHealthAction.Wait;
         if (_lastSample >= 0 && snapshot.ObservedAtMs - _lastSample > RecentMs) _failures = 0;

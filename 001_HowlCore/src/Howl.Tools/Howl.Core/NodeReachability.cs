@@ -117,7 +117,7 @@ public static class NodeReachability
         return null;
     }
 
-    static bool IsPhysical(NetworkInterface n)
+    internal static bool IsPhysical(NetworkInterface n)
     {
         if (n.OperationalStatus != OperationalStatus.Up) return false;
         if (n.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel) return false;
