@@ -1,4 +1,3 @@
-#if HOWL_SCREEN_CAPTURE_CHECK
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -89,13 +88,13 @@ internal static class ScreenQrCaptureSessionChecks
         ];
         var frame = QrImportChecks.Image(
             "{\"outbounds\":[{\"type\":\"direct\",\"tag\":\"direct\"}],\"route\":{\"final\":\"direct\"}}",
-            greyscale: false, inverted: false);
+            transparent: false, inverted: false);
         foreach (var (name, layout) in cases)
         {
             var desktop = new Desktop(snapshot, frame);
             desktop.OnSelect = () => desktop.Current = layout;
             var rejected = false;
-            try { await ScreenQrCaptureSession.CaptureAsync(desktop); }
+            try { await ScreenQrCaptureSession.CaptureAsync(desktop, default); }
             catch (QrImportException exception)
             {
                 rejected = exception.Message == Loc.T("qr_screen_unavailable");
@@ -139,7 +138,7 @@ internal static class ScreenQrCaptureSessionChecks
 
         var stable = new Desktop(snapshot, frame);
         stable.OnSelect = () => stable.Current = new(bounds, [right, left, middle]);
-        var captured = await ScreenQrCaptureSession.CaptureAsync(stable);
+        var captured = await ScreenQrCaptureSession.CaptureAsync(stable, default);
         results["MonitorEnumerationOrderDoesNotCancelSelection"] =
             captured is { IsFrozen: true }
             && stable.Captures == 1;
@@ -194,7 +193,7 @@ internal static class ScreenQrCaptureSessionChecks
 
         var dismissed = new Desktop(snapshot, frame) { Selection = null };
         results["DismissedSelectionNeverReadsPixels"] =
-            await ScreenQrCaptureSession.CaptureAsync(dismissed) is null
+            await ScreenQrCaptureSession.CaptureAsync(dismissed, default) is null
             && dismissed.Captures == 0;
 
         foreach (var stage in new[] { "Snapshot", "Flush" })
@@ -230,4 +229,3 @@ internal static class ScreenQrCaptureSessionChecks
         return results;
     }
 }
-#endif

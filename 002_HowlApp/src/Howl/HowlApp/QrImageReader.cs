@@ -339,7 +339,7 @@ internal static class QrImportChecks
                 new MainViewModel().CheckQrEntryAsync())
                 checks[item.Key] = item.Value;
             foreach (KeyValuePair<string, bool> item in
-                await QrCapture.QrCaptureChecks.RunAsync())
+                await QrCapture.ScreenQrCaptureSessionChecks.RunAsync())
                 checks[item.Key] = item.Value;
         }
         finally

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Buffers;
  
-using HowlApp.Diagnostics;
  
 namespace HowlApp.QrCapture;
  
