@@ -46,7 +46,7 @@ namespace HowlApp
             {
                 var progress = _updateProgress;
                 if (progress is null || progress.Total <= 0) return 0;
-                return progress.Stage == UpdatePreparationStage.Verification
+                return progress.Stage == UpdatePreparationStage.Verifying
                     ? 100 : Math.Min(99, 100.0 * progress.Bytes / progress.Total);
             }
         }
@@ -77,13 +77,13 @@ namespace HowlApp
             var (delay, probe) = update.State switch
             {
                 ConnectionProbeState.Queued => (Loc.T("checks_queued"), RowProbe.Queued),
-                ConnectionProbeState.Initial => (AttemptText(update), RowProbe.Pending),
-                ConnectionProbeState.Waiting => (Loc.T("checks_retry_wait"), RowProbe.Rechecking),
-                ConnectionProbeState.Retry => (AttemptText(update), RowProbe.Rechecking),
-                ConnectionProbeState.Succeeded => (Loc.T("checks_working", update.DelayMs!.Value), RowProbe.Done),
-                ConnectionProbeState.NoResponse => (Loc.T("checks_no_response"), RowProbe.Done),
-                ConnectionProbeState.Error => (Loc.T("checks_error"), RowProbe.Error),
-                ConnectionProbeState.DeadlineExceeded => (Loc.T("checks_not_completed"), RowProbe.Cancelled),
+                ConnectionProbeState.Checking => (AttemptText(update), RowProbe.Pending),
+                ConnectionProbeState.RetryWaiting => (Loc.T("checks_retry_wait"), RowProbe.Rechecking),
+                ConnectionProbeState.Retrying => (AttemptText(update), RowProbe.Rechecking),
+                ConnectionProbeState.Working => (Loc.T("checks_working", update.DelayMs), RowProbe.Done),
+                ConnectionProbeState.NoReply => (Loc.T("checks_no_response"), RowProbe.Done),
+                ConnectionProbeState.Failed => (Loc.T("checks_error"), RowProbe.Error),
+                ConnectionProbeState.NotChecked => (Loc.T("checks_not_completed"), RowProbe.Cancelled),
                 ConnectionProbeState.Cancelled => (Loc.T("checks_cancelled"), RowProbe.Cancelled),
                 _ => throw new InvalidOperationException("Unknown checker state")
             };
@@ -91,16 +91,16 @@ namespace HowlApp
             {
                 DelayText = delay,
                 Probe = probe,
-                Alive = update.State != ConnectionProbeState.NoResponse,
+                Alive = update.State != ConnectionProbeState.NoReply,
                 DelayMs = update.DelayMs,
                 CheckedAt = update.CheckedAt,
                 Reason = update.State switch
                 {
-                    ConnectionProbeState.NoResponse => Loc.T("checks_no_response_hint"),
-                    ConnectionProbeState.DeadlineExceeded => Loc.T("checks_deadline_hint"),
-                    ConnectionProbeState.Waiting => Loc.T("checks_retry_after_first"),
-                    ConnectionProbeState.Error when update.Issue == ConnectionProbeIssue.Stalled => Loc.T("checks_request_stalled"),
-                    ConnectionProbeState.Error => Loc.T("checks_error_hint"),
+                    ConnectionProbeState.NoReply => Loc.T("checks_no_response_hint"),
+                    ConnectionProbeState.NotChecked => Loc.T("checks_deadline_hint"),
+                    ConnectionProbeState.RetryWaiting => Loc.T("checks_retry_after_first"),
+                    ConnectionProbeState.Failed when update.Issue == ConnectionProbeIssue.RequestDidNotStop => Loc.T("checks_request_stalled"),
+                    ConnectionProbeState.Failed => Loc.T("checks_error_hint"),
                     _ => "",
                 }
             };
@@ -124,7 +124,7 @@ namespace HowlApp
                 {
                     if (!MeasuringServers) { StopMeasureClock(); return; }
                     foreach (var pending in _checks.Items.Where(p =>
-                        p.State is ConnectionProbeState.Initial or ConnectionProbeState.Retry)) RenderCheck(pending);
+                        p.State is ConnectionProbeState.Checking or ConnectionProbeState.Retrying)) RenderCheck(pending);
                     Notify(nameof(MeasureElapsedText));
                 };
             }
@@ -187,15 +187,15 @@ namespace HowlApp
             var handler = new SoftSwitchCheckHandler(async (request, ct) =>
             {
                 if (request.RequestUri!.AbsolutePath == "/proxies")
-                    return J("{\"proxies\":{\"Howl\":{\"now\":\"A\",\"all\":[\"A\",\"B\"]}}}");
+                    return TestJson("{\"proxies\":{\"Howl\":{\"now\":\"A\",\"all\":[\"A\",\"B\"]}}}");
                 if (request.Method == HttpMethod.Put)
                 {
                     puts++;
-                    return J("{}");
+                    return TestJson("{}");
                 }
                 started.TrySetResult();
                 if (wait) await release.Task.WaitAsync(ct);
-                return J("{\"delay\":0}");
+                return TestJson("{\"delay\":0}");
             });
             var clash = (ClashApiClient)typeof(ClashApiClient).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null,
                 new[] { typeof(HttpMessageHandler) }, null)!.Invoke(new object[] { handler });
@@ -204,7 +204,7 @@ namespace HowlApp
             property.SetValue(_controller, clash);
             try
             {
-                _state = TunnelState.Running;
+                _state = TunnelState.Connected;
                 _busy = false;
                 _refreshing = false;
                 DiagnosticsRunning = false;
@@ -245,44 +245,44 @@ namespace HowlApp
             Func<string, IProgress<UpdatePreparationProgress>, CancellationToken, Task> completed =
                 (_, _, _) => { launches++; return Task.CompletedTask; };
 
-            _pendingUpdate = Update("99.0.0");
-            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(Update("99.0.1")), completed, () => true);
+            _pendingUpdate = TestUpdate("99.0.0");
+            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(TestUpdate("99.0.1")), completed, () => true);
             checks["Stale offer refreshes version and notes"] = _pendingUpdate is
                 { Version: "99.0.1", Notes: "Fictional notes 99.0.1" };
             checks["New offer requires another Install click"] = launches == 0 && !UpdateBusy;
-            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(Update("99.0.1")), completed, () => true);
+            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(TestUpdate("99.0.1")), completed, () => true);
             checks["Confirmed current offer launches exactly once"] = launches == 1 && !HasUpdate && !UpdateBusy;
 
-            _pendingUpdate = Update("99.0.0"); launches = 0;
+            _pendingUpdate = TestUpdate("99.0.0"); launches = 0;
             await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(null), completed, () => true);
             checks["No longer available offer clears without launch"] = !HasUpdate && launches == 0;
 
-            _pendingUpdate = Update("99.0.0");
-            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(Update("99.0.0")),
+            _pendingUpdate = TestUpdate("99.0.0");
+            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(TestUpdate("99.0.0")),
                 (_, _, _) => throw new HttpRequestException("https://secret.example.test/private-token"), () => true);
             checks["Network error is localized without private text"] =
                 UpdateStatus == UpdateFailures.Message(UpdateFailureCode.Network) && !UpdateStatus.Contains("private-token") && !UpdateBusy;
 
-            _pendingUpdate = Update("99.0.0");
-            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(Update("99.0.0")),
-                (_, _, _) => throw new SignatureVerificationException(SignatureFailure.ManifestRevoked), () => true);
+            _pendingUpdate = TestUpdate("99.0.0");
+            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(TestUpdate("99.0.0")),
+                (_, _, _) => throw new SignatureVerificationException(SignatureFailure.Revoked), () => true);
             checks["Merged S1 failure remains localized and retryable"] = HasUpdate && !UpdateBusy &&
                 UpdateStatus == Loc.T("update_signature_revoked");
             Loc.Use("de");
             checks["Merged S1 failure follows changed GUI language"] = UpdateStatus == Loc.T("update_signature_revoked");
             Loc.Use("ru");
             var checksCount = 0;
-            await InstallUpdateAsync(_ => { checksCount++; return Task.FromResult<UpdateInfo?>(checksCount == 2 ? Update("99.0.2") : Update("99.0.0")); },
-                (_, _, _) => throw new UpdatePreparationException(UpdateFailureCode.InstallerUnavailable), () => true);
+            await InstallUpdateAsync(_ => { checksCount++; return Task.FromResult<UpdateInfo?>(checksCount == 2 ? TestUpdate("99.0.2") : TestUpdate("99.0.0")); },
+                (_, _, _) => throw new UpdatePreparationException(UpdateFailureCode.OfferChanged), () => true);
             checks["Latest race refreshes offer without restarting GUI"] = _pendingUpdate?.Version == "99.0.2" &&
                 checksCount == 2 && !UpdateBusy;
 
-            _pendingUpdate = Update("99.0.0");
+            _pendingUpdate = TestUpdate("99.0.0");
             var entered = new TaskCompletionSource();
             IProgress<UpdatePreparationProgress>? late = null;
-            var pending = InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(Update("99.0.0")), async (_, progress, token) =>
+            var pending = InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(TestUpdate("99.0.0")), async (_, progress, token) =>
             {
-                late = progress; progress.Report(new UpdatePreparationProgress("99.0.0", UpdatePreparationStage.Download, 40 * 1024 * 1024, 100 * 1024 * 1024));
+                late = progress; progress.Report(new UpdatePreparationProgress("99.0.0", UpdatePreparationStage.Downloading, 40 * 1024 * 1024, 100 * 1024 * 1024));
                 entered.TrySetResult();
                 await Task.Delay(TimeSpan.FromSeconds(5), token);
             }, () => true);
@@ -295,13 +295,13 @@ namespace HowlApp
                 checks["Install and Check commands disabled while downloading"] =
                     !InstallUpdateCommand.CanExecute(null) && !CheckUpdateCommand.CanExecute(null) &&
                     CancelUpdateCommand.CanExecute(null);
-                var bar = Descendants(window).OfType<System.Windows.Controls.ProgressBar>()
+                var bar = VisualTree(window).OfType<System.Windows.Controls.ProgressBar>()
                     .FirstOrDefault(p => p.GetBindingExpression(System.Windows.Controls.Primitives.RangeBase.ValueProperty)?.ParentBinding.Path.Path == nameof(UpdateProgressPercent));
                 checks["Actual progress bar binds to download bytes"] = bar is { Value: 40, IsIndeterminate: false };
-                var cancel = Descendants(window).OfType<System.Windows.Controls.Button>()
-                    .FirstOrDefault(b => b.Command is RelayCommand r && r.GetType().GetField("_execute", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(r) == CancelUpdateCommand);
+                var cancel = VisualTree(window).OfType<System.Windows.Controls.Button>()
+                    .FirstOrDefault(b => b.Command is RelayCommand r && Equals(r.GetType().GetField("_sync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(r), (Action)CancelUpdate));
                 checks["Actual cancel button is available"] = cancel is { Visibility: Visibility.Visible, IsEnabled: true };
-                Descendants(window).OfType<System.Windows.Controls.ScrollViewer>()
+                VisualTree(window).OfType<System.Windows.Controls.ScrollViewer>()
                     .First(s => s.Name == "MenuScroll").ScrollToEnd();
                 window.UpdateLayout();
                 var surface = (FrameworkElement)window.Content;
@@ -313,19 +313,19 @@ namespace HowlApp
                 encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(image));
                 using (var output = File.Create(Path.Combine(Path.GetDirectoryName(path)!, "ui-update-download.png")))
                     encoder.Save(output);
-                late!.Report(new UpdatePreparationProgress("99.0.0", UpdatePreparationStage.Download, 100 * 1024 * 1024, 100 * 1024 * 1024));
+                late!.Report(new UpdatePreparationProgress("99.0.0", UpdatePreparationStage.Downloading, 100 * 1024 * 1024, 100 * 1024 * 1024));
                 checks["Received bytes alone never claim verification complete"] = UpdateProgressPercent == 99 && !_updateUac;
-                late!.Report(new UpdatePreparationProgress("99.0.0", UpdatePreparationStage.Download, 40 * 1024 * 1024, 100 * 1024 * 1024));
+                late!.Report(new UpdatePreparationProgress("99.0.0", UpdatePreparationStage.Downloading, 40 * 1024 * 1024, 100 * 1024 * 1024));
                 checks["Regressive progress cannot move UI backwards"] = UpdateProgressPercent == 99;
                 var repeated = 0;
-                await InstallUpdateAsync(_ => { repeated++; return Task.FromResult<UpdateInfo?>(Update("99.0.0")); }, completed, () => true);
+                await InstallUpdateAsync(_ => { repeated++; return Task.FromResult<UpdateInfo?>(TestUpdate("99.0.0")); }, completed, () => true);
                 checks["Repeated install does not start another check"] = repeated == 0;
                 CancelUpdate();
                 await pending;
                 checks["Cancel keeps offer and permits retry"] = !UpdateBusy && HasUpdate &&
                     UpdateStatus == UpdateFailures.Message(UpdateFailureCode.Cancelled);
                 var statusAfterCancel = UpdateStatus;
-                late!.Report(new UpdatePreparationProgress("99.0.0", UpdatePreparationStage.Verification,
+                late!.Report(new UpdatePreparationProgress("99.0.0", UpdatePreparationStage.Verifying,
                     100, 100));
                 checks["Late progress cannot overwrite cancelled state"] = UpdateStatus == statusAfterCancel;
             }
@@ -338,14 +338,14 @@ namespace HowlApp
                 await pending;
             }
 
-            _pendingUpdate = Update("99.0.0");
-            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(Update("99.0.0")), completed, () => true);
+            _pendingUpdate = TestUpdate("99.0.0");
+            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(TestUpdate("99.0.0")), completed, () => true);
             checks["Explicit retry works after cancellation"] = !UpdateBusy && !HasUpdate && launches == 1;
-            _pendingUpdate = Update("99.0.0");
-            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(Update("99.0.0")),
+            _pendingUpdate = TestUpdate("99.0.0");
+            await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(TestUpdate("99.0.0")),
                 (_, _, _) => throw new System.ComponentModel.Win32Exception(1223), () => true);
             checks["UAC cancellation is distinct and retryable"] = HasUpdate && !UpdateBusy &&
-                UpdateStatus == UpdateFailures.Message(UpdateFailureCode.InstallerCancelled);
+                UpdateStatus == UpdateFailures.Message(UpdateFailureCode.UacCancelled);
             var log = File.ReadAllText(AppEventLog.PathIn(HowlPaths.UserDataDir));
             checks["Update diagnostics contain safe codes and no raw private errors"] =
                 log.Contains("result=Network") && log.Contains("result=InstallerStarted") && !log.Contains("private-token") && !log.Contains("secret.example.test");
@@ -361,8 +361,8 @@ namespace HowlApp
             }
             Loc.Use("ru");
             var exitEntered = new TaskCompletionSource();
-            _pendingUpdate = Update("99.0.0");
-            var exiting = InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(Update("99.0.0")),
+            _pendingUpdate = TestUpdate("99.0.0");
+            var exiting = InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(TestUpdate("99.0.0")),
                 async (_, _, token) => { exitEntered.TrySetResult(); await Task.Delay(TimeSpan.FromSeconds(5), token); }, () => true);
             await exitEntered.Task; await OnAppExitAsync(); await exiting;
             checks["Application exit cancels update without launching installer"] = !UpdateBusy && _updateExiting;

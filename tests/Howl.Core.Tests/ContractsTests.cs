@@ -77,6 +77,21 @@ public class ContractsTests
         Assert.Equal(PreferenceWriteResult.Rejected, store.Acknowledge(store.CaptureManualIntent(Scope("not-a-guid"), "Oslo"), true, () => true));
     }
 
+    [Fact]
+    public void HealthPresentation_ConfirmsOnlyFreshSelectedExitEvidenceAndNamesTheCause()
+    {
+        var now = Environment.TickCount64;
+        var fresh = ConnectionHealthPresentation.Present(new HealthSnapshot(HealthState.Available, HealthCause.None,
+            HealthScope.SelectedExitResponse, now, 0, true), true, true);
+        Assert.Equal(("health_status_available", true), (fresh.StatusKey, fresh.IsAvailable));
+        var unscoped = ConnectionHealthPresentation.Present(new HealthSnapshot(HealthState.Available, HealthCause.None,
+            HealthScope.None, now, 0, true), true, true);
+        Assert.Equal(("health_detail_evidence_expired", false), (unscoped.DetailKey, unscoped.IsAvailable));
+        var failed = ConnectionHealthPresentation.Present(new HealthSnapshot(HealthState.Failed, HealthCause.ServiceUnavailable,
+            HealthScope.None, now, 0, true), true, true);
+        Assert.Equal("health_detail_service_unavailable", failed.DetailKey);
+    }
+
     sealed class SyncProgress(Action<ConnectionProbeUpdate> report) : IProgress<ConnectionProbeUpdate>
     {
         public void Report(ConnectionProbeUpdate value) { lock (this) report(value); }

@@ -13,7 +13,7 @@ public enum HealthCause {
     None, NoNetwork, SelectedRequestsFailed, SystemNameResolution,
     HttpsRequestFailed, TlsHandshakeFailed, ProbeUnavailable,
     UnsupportedExit, ProfileInvalid, EvidenceExpired, UnsupportedService,
-    ProxyAddress, SystemFirewall,
+    ProxyAddress, SystemFirewall, ServiceUnavailable,
 }
 
 public enum HealthFinding { Unknown, Success, Failure, Unavailable }

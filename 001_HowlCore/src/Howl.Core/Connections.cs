@@ -37,6 +37,7 @@ public static class ConnectionHealthPresentation {
             HealthCause.ProfileInvalid => "profile_invalid",
             HealthCause.EvidenceExpired => "evidence_expired",
             HealthCause.UnsupportedService => "service_unsupported",
+            HealthCause.ServiceUnavailable => "service_unavailable",
             _ => "unverified"
         };
         if (health.State == HealthState.Available &&

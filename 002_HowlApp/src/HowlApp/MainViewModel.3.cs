@@ -8,10 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Howl.Core;
-using CoreProgramRuleKind = Howl.Core.ProgramRuleKind;
-using CoreRuleTargets = Howl.Core.RuleTargets;
-using CoreServerMenuEntry = Howl.Core.ServerMenuEntry;
-using CoreSys = Howl.Core.Sys;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 
@@ -158,7 +154,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private Task<HealthSnapshot> HealthCheckAsync(CancellationToken ct) =>
         _controller.CheckConnectionHealthAsync(ct);
 
-    private bool CanSoftSwitch() => _state == TunnelState.On && !_busy && !_refreshing &&
+    private bool CanSoftSwitch() => _state == TunnelState.Connected && !_busy && !_refreshing &&
                                     !MeasuringServers && !DiagnosticsRunning && _softSwitchCts == null;
 
     private async Task AutoSoftSwitchAsync() => await ToggleAsync();
@@ -168,7 +164,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     private async Task ServersButtonAsync() => await OpenServersAsync();
 
-    private bool IsConnected() => _state == TunnelState.On;
 
     private void CancelSoftSwitch()
     {
@@ -178,12 +173,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         NotifySheet();
     }
 
-    private async Task CheckSheetAsync() => await LoadServersAsync(force: false);
+    private async Task CheckSheetAsync() => await LoadServersAsync(unresolvedOnly: false);
     private bool CanRunServerChecks() => ServerChecksCanStart;
 
     private void CancelFromSheet() => CancelMeasure("кнопка остановки", ".ctor");
 
-    private async Task RefreshSheetAsync() => await LoadServersAsync(force: true);
+    private async Task RefreshSheetAsync() => await LoadServersAsync(unresolvedOnly: true);
     private bool CanRefreshSheet() => ServerChecksCanStart;
 
     private void AddSubscriptionButton()

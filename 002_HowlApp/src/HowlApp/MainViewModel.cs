@@ -39,10 +39,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         OpenServersCommand = new RelayCommand(async () => await OpenServersAsync(),
             () => _state == Core.TunnelState.Connected);
         CloseServersCommand = new RelayCommand(() => { _softSwitchCts?.Cancel(); IsSheetOpen = false; CancelMeasure("закрытие панели локаций"); NotifySheet(); });
-        RecheckServersCommand = new RelayCommand(async () => await LoadServersAsync(forceMeasure: false),
+        RecheckServersCommand = new RelayCommand(async () => await LoadServersAsync(unresolvedOnly: false),
             () => ServerChecksCanStart);
         StopServerChecksCommand = new RelayCommand(() => CancelMeasure("кнопка остановки"));
-        RetryServerChecksCommand = new RelayCommand(async () => await LoadServersAsync(forceMeasure: true),
+        RetryServerChecksCommand = new RelayCommand(async () => await LoadServersAsync(unresolvedOnly: true),
             () => ServerChecksCanStart);
         InitServerChecks();
         AddServerFromSheetCommand = new RelayCommand(() =>
@@ -423,7 +423,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         catch (Exception ex)
         {
             OnboardingError = Core.FriendlyError.Describe(ex);
-            ShowToast(OnboardingError, error: true);
+            ShowToast(OnboardingError, isError: true);
         }
         finally
         {

@@ -25,7 +25,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private ConnectionHealthView? _healthPreview;
     private DiagnosticReport? _diagnosticReport;
     private CancellationTokenSource? _diagnosticCts;
-    private readonly HowlController _controller;
+    private readonly HowlController _controller = new();
     private readonly DispatcherTimer _poll;
     private readonly ConnectivityWatchdog _watchdog;
     private readonly SubscriptionMaintenance _maintenance;
@@ -43,7 +43,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private string? _dnsCustomInput;
     private bool _toastIsError;
     private CancellationTokenSource? _toastCts;
-    private readonly SettingsApplyQueue _settingsApplyQueue;
+    private readonly SettingsApplyQueue _settingsApplyQueue = new();
     private bool _importFailed;
     private bool _importBusy;
     private CancellationTokenSource? _connectCts;
@@ -56,7 +56,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private bool _e2eOwnsConnection;
     private readonly Func<ProfileEditSnapshot, string, CancellationToken, Task>? _validateProfileDraft;
     private CancellationTokenSource? _profileAutoValidationCancellation;
-    private Task? _profileAutoValidationTask;
+    private Task? _profileAutoValidationTask = Task.CompletedTask;
     private Task? _profileAutoValidationOperation;
     private bool _profileAutoValidationRunning;
     private bool _profileAutoValidationPending;
@@ -81,7 +81,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private bool _profileEditorBusy;
     private string? _editorsProfileId;
     private List<ProgramRow>? _programRows;
-    private readonly List<ProgramCatalogEntry> _addedPrograms;
+    private readonly List<ProgramCatalogEntry> _addedPrograms = [];
     private string? _programSearch;
     private bool _programLoading;
     private int _programLoadGeneration;
@@ -89,18 +89,18 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private CancellationTokenSource? _programApplyDelay;
     private bool _programApplying;
     private bool _programApplyPending;
-    private readonly QrCapture.QrCaptureFlow _screenQrFlow;
+    private readonly QrCapture.QrCaptureFlow _screenQrFlow = new();
     private CancellationTokenSource? _screenQrCancellation;
     private int? _siteModeDraft;
     private CancellationTokenSource? _measureCts;
-    private (string, string)? _lastMeasureCancellation;
-    private ConnectionCheckSession? _checks;
+    private (string Reason, string Source)? _lastMeasureCancellation;
+    private ConnectionCheckSession? _checks = new();
     private ClashApiClient? _checksCore;
     private string? _checksProfile;
     private string? _autoNow;
-    private readonly System.Diagnostics.Stopwatch _measureWatch;
+    private readonly System.Diagnostics.Stopwatch _measureWatch = new();
     private DispatcherTimer? _measureTimer;
-    private readonly UpdateChecker _updates;
+    private readonly UpdateChecker _updates = new();
     private UpdateInfo? _pendingUpdate;
     private int _updateOperation;
     private CancellationTokenSource? _updateCancellation;
@@ -133,19 +133,19 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 Loc.Use(lang);
                 foreach (HealthState state in new[]
                 {
-                    HealthState.EstablishedObserved, HealthState.Starting,
-                    HealthState.Suspect, HealthState.Recovering,
-                    HealthState.ServiceStopped, HealthState.Failed,
-                    HealthState.DegradedObserved, HealthState.Unverified
+                    HealthState.Available, HealthState.Connecting,
+                    HealthState.Checking, HealthState.Recovering,
+                    HealthState.Off, HealthState.Failed,
+                    HealthState.Degraded, HealthState.Unverified
                 })
                 {
                     var cause = state == HealthState.Failed
-                        ? HealthCause.CorePublicationUnavailable
+                        ? HealthCause.ProbeUnavailable
                         : HealthCause.None;
                     var observedSnapshot = new HealthSnapshot(state, cause,
-                        state == HealthState.EstablishedObserved ||
+                        state == HealthState.Available ||
                         state == HealthState.Failed
-                            ? HealthScope.SelectedMode
+                            ? HealthScope.SelectedExitResponse
                             : HealthScope.None,
                         Environment.TickCount64, 0, true);
                     _healthPreview = ConnectionHealthPresentation.Present(
@@ -154,17 +154,17 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     NotifyAll();
                     window.UpdateLayout();
                     await Dispatcher.Yield(DispatcherPriority.Render);
-                    var visibleStatus = FindTextBlocks(window)
+                    var visibleStatus = TextBlocks(window)
                         .FirstOrDefault(p => p.Text == StatusText && p.IsVisible);
                     checks[lang + "_" + state + "_status_binding"] =
                         visibleStatus != null && !StatusText.StartsWith("health_");
                     checks[lang + "_" + state + "_detail_binding"] =
-                        FindTextBlocks(window).Any(p =>
+                        TextBlocks(window).Any(p =>
                         p.Text == HealthDetailText && p.IsVisible) &&
                         !HealthDetailText.StartsWith("health_");
                     checks[lang + "_" + state + "_scope_and_disconnect"] =
                         CanDisconnect && HasConfirmedConnection ==
-                        (state == HealthState.EstablishedObserved);
+                        (state == HealthState.Available);
                     checks[lang + "_" + state + "_wrapped_status"] =
                         visibleStatus != null && visibleStatus.TextWrapping ==
                             TextWrapping.Wrap &&
@@ -190,7 +190,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 checks[lang + "_startup_" + stage + "_localized"] =
                     !HintText.Contains("startup_", StringComparison.Ordinal) &&
                     HintText.Contains(Loc.T("startup_cancel"), StringComparison.Ordinal);
-                var hint = FindTextBlocks(window).FirstOrDefault(x =>
+                var hint = TextBlocks(window).FirstOrDefault(x =>
                     x.IsVisible && x.Text == HintText);
                 checks[lang + "_startup_" + stage + "_fits"] =
                     hint != null && hint.TextWrapping == TextWrapping.Wrap &&
@@ -209,7 +209,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _busy = false;
         _state = TunnelState.Connected;
         _healthPreview = ConnectionHealthPresentation.Present(new HealthSnapshot(
-            HealthState.EstablishedObserved, HealthCause.None, HealthScope.SelectedMode,
+            HealthState.Available, HealthCause.None, HealthScope.SelectedExitResponse,
             Environment.TickCount64, 0, true), true, true,
             ServiceLinkState.Connected, false, false);
         ErrorText = "owned startup failure";
@@ -236,10 +236,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         NotifyAll();
         window.UpdateLayout();
         await Dispatcher.Yield(DispatcherPriority.Render);
-        Expander? details = FindExpander(window);
+        Expander? details = FindErrorDetails(window);
         checks["technical_error_hidden_until_expanded"] = details != null &&
             !details.IsExpanded && details.IsVisible &&
-            !FindTextBlocks(window).Any(x => x.IsVisible &&
+            !TextBlocks(window).Any(x => x.IsVisible &&
             x.Text == ErrorDetails);
         if (details != null)
         {
@@ -248,7 +248,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             await Dispatcher.Yield(DispatcherPriority.Render);
         }
         checks["technical_error_available_on_request"] =
-            FindTextBlocks(window).Any(x =>
+            TextBlocks(window).Any(x =>
                 x.IsVisible && x.Text == ErrorDetails);
         if (details != null) details.IsExpanded = false;
         ErrorDetails = "";
@@ -264,7 +264,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             HintText != Loc.T("hint_connect");
         _state = TunnelState.Connected;
         _healthPreview = ConnectionHealthPresentation.Present(new HealthSnapshot(
-            HealthState.EstablishedObserved, HealthCause.None, HealthScope.SelectedMode,
+            HealthState.Available, HealthCause.None, HealthScope.SelectedExitResponse,
             Environment.TickCount64, 0, true), true, true,
             ServiceLinkState.Connected, false, false);
         NotifyAll();
@@ -280,10 +280,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         window.UpdateLayout();
         await Dispatcher.Yield(DispatcherPriority.Render);
         checks["observed_metadata_revokes_visible_green_in_same_refresh"] =
-            FindTextBlocks(window).Any(p =>
+            TextBlocks(window).Any(p =>
             p.IsVisible && p.Text == StatusText);
         _healthPreview = ConnectionHealthPresentation.Present(new HealthSnapshot(
-            HealthState.EstablishedObserved, HealthCause.None, HealthScope.SelectedMode,
+            HealthState.Available, HealthCause.None, HealthScope.SelectedExitResponse,
             Environment.TickCount64, 0, true), true, true,
             ServiceLinkState.Connected, false, false);
         NotifyAll();
@@ -294,7 +294,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             await ObserveSelectedPathAsync(() =>
             {
                 _healthPreview = ConnectionHealthPresentation.Present(new HealthSnapshot(
-                    HealthState.DegradedObserved, HealthCause.None,
+                    HealthState.Degraded, HealthCause.None,
                     HealthScope.None, 0, 0, false), true, true,
                     ServiceLinkState.Connected, false, false);
                 throw new InvalidOperationException("fixture");
@@ -304,7 +304,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         window.UpdateLayout();
         await Dispatcher.Yield(DispatcherPriority.Render);
         checks["failed_metadata_read_still_publishes_revoked_health"] =
-            FindTextBlocks(window).Any(p =>
+            TextBlocks(window).Any(p =>
             p.IsVisible && p.Text == StatusText);
         _healthPreview = ConnectionHealthPresentation.Present(new HealthSnapshot(
             HealthState.Failed, HealthCause.ServiceUnavailable,

@@ -286,7 +286,7 @@ internal static class QrImportChecks
                 QrImageReader.ReadBitmap(image));
             Check("HowlPayloadUsesExistingParser", howl is
             {
-                Kind: ImportKind.Subscription,
+                Kind: ImportKind.Howl,
                 Token: Token
             });
             ImportOutcome? vless = await UniversalImport.TryImportAsync(

@@ -134,7 +134,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         cancelled.Cancel();
         var cancellations = 0;
         try { await _controller.AddImportedProfileAsync(
-            new ImportOutcome(ImportKind.Server, null, "{\"outbounds\":[{\"type\":\"direct\",\"tag\":\"direct\"}],\"route\":{\"final\":\"direct\"}}", "test"),
+            new ImportOutcome(ImportKind.EditableProfile, null, "{\"outbounds\":[{\"type\":\"direct\",\"tag\":\"direct\"}],\"route\":{\"final\":\"direct\"}}", "test"),
             cancelled.Token); }
         catch (OperationCanceledException) { cancellations++; }
         try { await _controller.AdoptTokenAsync("fictional-qr-import-token", cancelled.Token); }
@@ -205,10 +205,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _controller.Catalog.Select(b.Id);
         int staleRejections = 0;
         try { await _controller.AddImportedProfileAsync(
-            new ImportOutcome(ImportKind.Server, null, "{\"outbounds\":[{\"type\":\"direct\",\"tag\":\"direct\"}],\"route\":{\"final\":\"direct\"}}", "test"),
-            context: staleContext); }
+            new ImportOutcome(ImportKind.EditableProfile, null, "{\"outbounds\":[{\"type\":\"direct\",\"tag\":\"direct\"}],\"route\":{\"final\":\"direct\"}}", "test"),
+            expected: staleContext); }
         catch (SubscriptionChangedException) { staleRejections++; }
-        try { await _controller.AdoptTokenAsync("fictional-qr-import-token", context: staleContext); }
+        try { await _controller.AdoptTokenAsync("fictional-qr-import-token", expected: staleContext); }
         catch (SubscriptionChangedException) { staleRejections++; }
         checks["ControllerRejectsStaleImportInsideProfileGate"] =
             staleRejections == 2 && _controller.Catalog.Items.Count == 2 &&
@@ -236,23 +236,23 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var context = _controller.CaptureProfileImportContext();
         NotifyAll();
         Notify(nameof(ScreenQrCancelVisibility));
-        SetImportStatus(Loc.T("qr_screen_select"));
+        SetImportStatus(Loc.T("qr_screen_select"), false);
         try
         {
             if (!await _screenQrFlow.RunAsync(source ?? new ScreenQrCapture(), image =>
             {
-                SetImportStatus(Loc.T("qr_reading"));
+                SetImportStatus(Loc.T("qr_reading"), false);
                 return Task.Run(() => QrImageReader.ReadBitmap(image));
             }, confirm ?? QrImportConfirmation.ShowAsync, async (text, ct) =>
             {
                 ct.ThrowIfCancellationRequested();
                 await ImportTextCoreAsync(text, ct, parse, context);
             }, cancellation.Token))
-                SetImportStatus(Loc.T("qr_cancelled"));
+                SetImportStatus(Loc.T("qr_cancelled"), false);
         }
         catch (OperationCanceledException)
         {
-            SetImportStatus(Loc.T("qr_cancelled"));
+            SetImportStatus(Loc.T("qr_cancelled"), false);
         }
         catch (QrImportException ex) { SetImportStatus(ex.Message, true); }
         catch { SetImportStatus(Loc.T("qr_screen_unavailable"), true); }
@@ -292,7 +292,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         if (_importBusy) return;
         _importBusy = true; NotifyAll();
-        SetImportStatus(Loc.T("qr_reading"));
+        SetImportStatus(Loc.T("qr_reading"), false);
         try
         {
             var text = await decode();

@@ -15,7 +15,7 @@ namespace HowlApp
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged
     {
-        private async Task<int> CheckServerChecksAsync(string path)
+        internal async Task<int> CheckServerChecksAsync(string path)
         {
             if (!ScreenshotMode) throw new InvalidOperationException("Isolated preview required");
             var results = new Dictionary<string, bool>();
@@ -38,7 +38,7 @@ namespace HowlApp
             results["FirstPassCountsVisitedInsteadOfOnlyFinalResults"] = MeasureStatusText ==
                 Loc.T("checks_first_pass_progress", 3, 5);
             AcceptCheckUpdate(_checks.Generation, new ConnectionProbeUpdate(before[5],
-                ConnectionProbeState.Starting, 0, 1, null, DateTimeOffset.UtcNow.AddSeconds(-3),
+                ConnectionProbeState.Checking, 0, 1, null, DateTimeOffset.UtcNow.AddSeconds(-3),
                 TimeSpan.FromSeconds(5)));
             results["ActiveAttemptShowsElapsedAndBudget"] = Servers[5].DelayText.Contains("3/5");
             results["FirstPassBarIncludesWaitingConfirmation"] = MeasureProgressMaximum == 5
@@ -85,7 +85,7 @@ namespace HowlApp
                 && RecheckServersCommand.CanExecute(null);
             results["StopShutsDownTheClock"] = _measureTimer?.IsEnabled == false && !_measureWatch.IsRunning;
             // A callback from the cancelled run must not revive its remaining row.
-            AcceptCheckUpdate(generation, new ConnectionProbeUpdate(before[2], ConnectionProbeState.Success,
+            AcceptCheckUpdate(generation, new ConnectionProbeUpdate(before[2], ConnectionProbeState.Working,
                 1, 0));
             results["LateUiCallbackRejected"] = Servers[2].Probe == RowProbe.Cancelled;
             results["RowsDoNotJump"] = Servers.Select(s => s.Name).SequenceEqual(before);
@@ -98,10 +98,10 @@ namespace HowlApp
             var progress = new Progress<ConnectionProbeUpdate>(u => AcceptCheckUpdate(generation, u));
             await ConnectionProbe.RunAsync(retry, (_, attempt, _) =>
                 Task.FromResult(attempt == 2 ? 250 : 0),
-                progress, budget: TimeSpan.Zero);
+                progress, retryDelay: TimeSpan.Zero);
             await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
             results["AsyncProgressReachesUi"] = _checks.Completed == retry.Length
-                && retry.All(_checks.IsVisited);
+                && retry.All(n => _checks.Items.Single(i => i.Name == n).Finished);
             results["RetryKeepsOrderAndSelection"] = Servers.Select(s => s.Name).SequenceEqual(before)
                 && Servers[1].Selected;
 
@@ -132,7 +132,7 @@ namespace HowlApp
 
             ApplyServerChecksPreview("servers_live");
             AcceptCheckUpdate(_checks.Generation, new ConnectionProbeUpdate(Servers[3].Name,
-                ConnectionProbeState.NoResponse, 0, 0, null, null, null, ConnectionProbeIssue.OverallDeadline));
+                ConnectionProbeState.NotChecked, 0, 0, null, null, null, ConnectionProbeIssue.Deadline));
             results["DeadlineHasItsOwnUnfinishedRowStatus"] = Servers[3].DelayText ==
                 Loc.T("checks_not_completed") && Servers[3].Alive && !Servers[3].CheckedAt.HasValue;
             results["DeadlineExplainsMissingResultWithoutBlamingServer"] =
@@ -152,7 +152,7 @@ namespace HowlApp
                 && Servers[1].DelayMs == 180 && Servers[1].CheckedAt.HasValue;
             results["UnfinishedRowsStaySelectableAndCanBeRetried"] = _checks.Unresolved.Length == 4
                 && Servers.Where(s => s.DelayText == Loc.T("checks_not_completed"))
-                    .All(s => s.CheckSelected && SelectServerCommand.CanExecute(s.Name));
+                    .All(s => s.Alive && SelectServerCommand.CanExecute(s.Name));
 
             await CheckSoftSwitchUiAsync(results);
 
@@ -192,36 +192,6 @@ namespace HowlApp
                 results
             }, new JsonSerializerOptions { WriteIndented = true }));
             return results.Count(p => !p.Value);
-        }
-
-        private async Task AutoCheckAndApplyCoreAsync(
-            Func<CancellationToken, Task<UpdateInfo>> check,
-            Func<string, IProgress<UpdatePreparationProgress>, CancellationToken, Task> launch,
-            Func<bool> viaService)
-        {
-            UpdateInfo info;
-            try { info = await check(CancellationToken.None); }
-            catch { return; } // can't read the update endpoint — not actionable
-
-            if (info.State is not (UpdateState.Available or UpdateState.Required)) return;
-
-            var internet = info.DownloadUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
-            var reason = info.State == UpdateState.Required ? Loc.T("update_reason_required")
-                       : !internet ? Loc.T("update_band") : null;
-            var when = (viaService() ? Loc.T("update_when_now")
-                    : ServerStatus.Load() is { } st && st.Active && !string.IsNullOrWhiteSpace(st.Profile)
-                        ? Loc.T("update_when_ready")
-                    : Loc.T("update_when_restart"))
-                + " " + Loc.T("update_queued_wait");
-            UpdateModal(Loc.T("update_found_title", UpdateVersion(info)),
-                (reason is null ? "" : reason + "\n\n") + when,
-                buttons: new[] { Loc.T("btn_update"), Loc.T("btn_later") }, startDot: "warn");
-
-            await WaitForUpdateDecisionAsync(() => !Visible);
-            // The user declined: stop auto-checking too — the manual button stays.
-            if (!Visible || Result != Loc.T("btn_update")) { TurnOffAutoUpdates(); return; }
-
-            await LaunchUpdateAsync(launch);
         }
     }
 }

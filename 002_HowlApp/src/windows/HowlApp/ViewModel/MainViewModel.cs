@@ -435,7 +435,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         try
         {
             var connected = _state == TunnelState.Connected ||
-                _controller.ServiceLink is ServiceLinkState.HealthProbing or ServiceLinkState.ReadyProven;
+                _controller.ServiceLink is ServiceLinkState.Connected or ServiceLinkState.Unsupported;
             if (connected)
             {
                 SetState(TunnelState.Disconnecting);
@@ -450,10 +450,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 SetState(TunnelState.Connecting);
                 _connectCts = new CancellationTokenSource();
                 _connectStage = "subscription";
-                _controller.StartupProgress += ConnectStageChanged;
+                _controller.StartupProgress += HandleProgress;
                 NotifyAll();
                 try { await _controller.ConnectAsync(_connectCts.Token); }
-                finally { _controller.StartupProgress -= ConnectStageChanged; }
+                finally { _controller.StartupProgress -= HandleProgress; }
                 if (!_controller.ViaService) EnableSystemProxy();
                 SetState(TunnelState.Connected);
                 _maintenance.OnConnected(!_controller.UsedCachedSubscription);
@@ -462,8 +462,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 {
                     var key = _controller.SubscriptionFallback switch
                     {
-                        SubscriptionFallbackReason.SiteUnavailable => "sub_cached_site",
-                        SubscriptionFallbackReason.InvalidSubscription => "sub_cached_invalid",
+                        SubscriptionFallbackReason.HttpError => "sub_cached_site",
+                        SubscriptionFallbackReason.InvalidProfile => "sub_cached_invalid",
                         _ => "sub_cached_network",
                     };
                     ShowToast(Loc.T(key), true);

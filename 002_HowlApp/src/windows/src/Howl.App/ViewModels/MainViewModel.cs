@@ -46,7 +46,7 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
         if (!ScreenshotMode) throw new InvalidOperationException("Isolated preview required");
         StopMeasureClock();
         _controller.Settings.Token = "preview";
-        _state = TunnelState.Running;
+        _state = TunnelState.Connected;
         IsSheetOpen = true;
         ServerName = "North · VLESS";
         _autoNow = ServerName;
@@ -59,10 +59,10 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
             Servers.Add(new(name, NodeSites.Label(name), "", name == ServerName, true, "", name.Split(" · ")[1], RowProbe.Queued));
         RenderCheckRows();
         DateTimeOffset now = DateTimeOffset.Now;
-        AcceptCheckUpdate(generation, new(names[0], ConnectionProbeState.Alive, 180, 1, now, null, null));
-        AcceptCheckUpdate(generation, new(names[1], ConnectionProbeState.Waiting, 0, 1, null, null, null));
+        AcceptCheckUpdate(generation, new(names[0], ConnectionProbeState.Working, 180, 1, now, null, null));
+        AcceptCheckUpdate(generation, new(names[1], ConnectionProbeState.RetryWaiting, 0, 1, null, null, null));
         AcceptCheckUpdate(generation, new(names[3], ConnectionProbeState.Failed, 0, 0, now, null, null));
-        AcceptCheckUpdate(generation, new(names[4], ConnectionProbeState.Running, 0, 1, null, now.AddSeconds(-3), ConnectionProbe.FirstAttemptDeadline));
+        AcceptCheckUpdate(generation, new(names[4], ConnectionProbeState.Checking, 0, 1, null, now.AddSeconds(-3), ConnectionProbe.FirstAttemptDeadline));
         MeasureTotal = names.Length;
         MeasureDone = _checks.Completed;
         MeasureAlive = _checks.Working;
@@ -71,23 +71,23 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
         StartMeasureClock();
         if (preview == "servers")
         {
-            AcceptCheckUpdate(generation, new(names[1], ConnectionProbeState.TimedOut, 0, 2, now, null, null));
-            AcceptCheckUpdate(generation, new(names[2], ConnectionProbeState.Alive, 230, 2, now, null, null));
-            AcceptCheckUpdate(generation, new(names[4], ConnectionProbeState.TimedOut, 0, 2, now, null, null));
+            AcceptCheckUpdate(generation, new(names[1], ConnectionProbeState.NoReply, 0, 2, now, null, null));
+            AcceptCheckUpdate(generation, new(names[2], ConnectionProbeState.Working, 230, 2, now, null, null));
+            AcceptCheckUpdate(generation, new(names[4], ConnectionProbeState.NoReply, 0, 2, now, null, null));
             MeasurePhase = MeasureStage.Done;
             MeasuringServers = false;
             StopMeasureClock();
         }
         else if (preview == "servers_retries")
         {
-            AcceptCheckUpdate(generation, new(names[2], ConnectionProbeState.Alive, 230, 1, now, null, null));
-            AcceptCheckUpdate(generation, new(names[4], ConnectionProbeState.Alive, 190, 1, now, null, null));
-            AcceptCheckUpdate(generation, new(names[1], ConnectionProbeState.Verifying, 0, 2, null, now.AddSeconds(-2), ConnectionProbe.RetryAttemptDeadline));
+            AcceptCheckUpdate(generation, new(names[2], ConnectionProbeState.Working, 230, 1, now, null, null));
+            AcceptCheckUpdate(generation, new(names[4], ConnectionProbeState.Working, 190, 1, now, null, null));
+            AcceptCheckUpdate(generation, new(names[1], ConnectionProbeState.Retrying, 0, 2, null, now.AddSeconds(-2), ConnectionProbe.RetryAttemptDeadline));
         }
         else if (preview == "servers_deadline")
         {
             foreach (var item in _checks.Items.Where(p => !p.Finished).ToArray())
-                AcceptCheckUpdate(generation, new(item.Name, ConnectionProbeState.Interrupted, 0, item.Attempt, null, null, null, ConnectionProbeIssue.Deadline));
+                AcceptCheckUpdate(generation, new(item.Name, ConnectionProbeState.NotChecked, 0, item.Attempt, null, null, null, ConnectionProbeIssue.Deadline));
             MeasurePhase = MeasureStage.TimedOut;
             MeasuringServers = false;
             StopMeasureClock();
@@ -120,7 +120,7 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
     public ICommand StopServerChecksCommand { get; private set; } = null!;
     public ICommand RetryServerChecksCommand { get; private set; } = null!;
     public bool ServerChecksCanStart => !MeasuringServers && !DiagnosticsRunning && !_busy && !_refreshing
-        && _softSwitchCts == null && _state == TunnelState.Running;
+        && _softSwitchCts == null && _state == TunnelState.Connected;
     public Visibility StopServerChecksVisibility => MeasuringServers ? Visibility.Visible : Visibility.Collapsed;
     public Visibility RetryServerChecksVisibility => ServerChecksCanStart && _checks.Unresolved.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     public Visibility RecheckVisibility => ServerChecksCanStart ? Visibility.Visible : Visibility.Collapsed;
@@ -163,7 +163,7 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
             : Loc.T("checks_first_pass_progress", _checks.FirstPassCompleted, MeasureTotal),
         MeasureStage.Done => MeasureTotal == 0
             ? Loc.T("checks_empty")
-            : Loc.T("checks_summary_detail", MeasureAlive, _checks.Items.Count > 0 ? _checks.Items.Count : MeasureTotal, _checks.Items.Count(p => p.State == ConnectionProbeState.TimedOut), _checks.Items.Count(p => p.State == ConnectionProbeState.Failed)),
+            : Loc.T("checks_summary_detail", MeasureAlive, _checks.Items.Count > 0 ? _checks.Items.Count : MeasureTotal, _checks.Items.Count(p => p.State == ConnectionProbeState.NoReply), _checks.Items.Count(p => p.State == ConnectionProbeState.Failed)),
         MeasureStage.TimedOut => Loc.T("checks_time_limit", (int)ConnectionProbe.RunDeadline.TotalSeconds, MeasureDone, MeasureTotal),
         MeasureStage.Stopped => Loc.T("checks_stopped", MeasureDone, MeasureTotal),
         MeasureStage.NetworkChanged => Loc.T("checks_network_changed"),
@@ -173,7 +173,7 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
 
     private async Task LoadServersAsync(bool unresolvedOnly = false)
     {
-        if (ScreenshotMode || _state != TunnelState.Running || DiagnosticsRunning || _busy || _refreshing) return;
+        if (ScreenshotMode || _state != TunnelState.Connected || DiagnosticsRunning || _busy || _refreshing) return;
         CancelMeasure(unresolvedOnly ? "новый проход повторов" : "новая проверка");
         var cts = _measureCts = new CancellationTokenSource();
         var ct = cts.Token;
@@ -227,7 +227,7 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
             }
             if (!IsCurrentMeasure()) return;
             MeasureDone = _checks.Completed;
-            MeasureAlive = _checks.Items.Count(p => p.State == ConnectionProbeState.Alive);
+            MeasureAlive = _checks.Items.Count(p => p.State == ConnectionProbeState.Working);
             MeasurePhase = _checks.Items.Any(p => p.Issue == ConnectionProbeIssue.Deadline) ? MeasureStage.TimedOut : MeasureStage.Done;
             LogServerCheck($"итог: завершено {MeasureDone}/{MeasureTotal}; работают {MeasureAlive}; " +
                 $"ошибок {_checks.Items.Count(p => p.State == ConnectionProbeState.Failed)}; общий таймаут {MeasurePhase == MeasureStage.TimedOut}; " +
