@@ -5,13 +5,13 @@ namespace Howl.Core.Tests;
 public class CoreCheckTests
 {
     [Fact]
-    public async Task Validator_AcceptsAGoodProfileAndRejectsWhatInspectionOrTheCoreRefuses()
+    public async Task Validator_AcceptsWhatTheCoreAcceptsAndRejectsWhatItRefuses()
     {
         await SubscriptionCoreValidator.CheckAsync(Profiles.Good);
         await Assert.ThrowsAsync<SubscriptionProfileException>(() =>
             SubscriptionCoreValidator.CheckAsync(Profiles.Of(("x", "warp-drive", "x.example"))));
-        await Assert.ThrowsAsync<SubscriptionProfileException>(() =>
-            SubscriptionCoreValidator.CheckAsync(Profiles.Good.Replace("\"Howl\"", "\"Main\"")));
+        // A profile from elsewhere needs no Howl selector.
+        await SubscriptionCoreValidator.CheckAsync(Profiles.Good.Replace("\"Howl\"", "\"Main\""));
     }
 
     [Fact]

@@ -45,4 +45,14 @@ public class SelectiveRoutingTests
         Assert.Equal("direct", root["route"]!["final"]!.GetValue<string>());
         await SubscriptionCoreValidator.CheckAsync(ConfigBuilder.ToJson(root));
     }
+
+    [Fact]
+    public void RussiaList_KeepsThePublishedEntriesAndFallsBackToTheSeedPerMissingKey()
+    {
+        var lists = RussiaList.Parse("""{"zone_suffixes":[".ru"," ",5],"domains":[]}""")!;
+        Assert.Equal([".ru"], lists.ZoneSuffixes);
+        Assert.Contains("gosuslugi.ru", lists.Domains);
+        Assert.Null(RussiaList.Parse("""{"other":[".ru"]}"""));
+        Assert.Null(RussiaList.Parse("not json"));
+    }
 }

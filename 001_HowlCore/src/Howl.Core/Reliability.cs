@@ -73,7 +73,7 @@ public sealed class ImportedProfileSession
             catch (Exception e) when (e is HttpRequestException or TimeoutException or TaskCanceledException or SubscriptionProfileException)
             {
                 EnsureCurrent(profile, ct);
-                var backup = profile.AppliedConfig ?? profile.Config;
+                var backup = profile.AppliedConfig is { Length: > 0 } applied ? applied : profile.Config;
                 await verify(backup, ct);
                 EnsureCurrent(profile, ct);
                 var reason = e is SubscriptionProfileException ? SubscriptionFallbackReason.InvalidProfile

@@ -309,7 +309,8 @@ public sealed class ServiceReliabilityClient : IClashReliability
         ReliabilityResponse response = await RunAsync(new ReliabilityRequest
         {
             Operation = operation,
-            Target = name
+            Target = name,
+            Group = Branding.SelectorTag
         }, ct).ConfigureAwait(false);
         if (response.Delay is < 0 or > 120_000)
         {
