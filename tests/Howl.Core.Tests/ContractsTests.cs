@@ -90,6 +90,10 @@ public class ContractsTests
         var failed = ConnectionHealthPresentation.Present(new HealthSnapshot(HealthState.Failed, HealthCause.ServiceUnavailable,
             HealthScope.None, now, 0, true), true, true);
         Assert.Equal("health_detail_service_unavailable", failed.DetailKey);
+        var requests = ConnectionHealthPresentation.Present(ConnectionHealth.Classify(
+            new HealthEvidence(HealthFinding.Failure), now), true, true);
+        Assert.Equal(("health_status_requests_failed", "health_detail_selected_requests_failed"),
+            (requests.StatusKey, requests.DetailKey));
     }
 
     sealed class SyncProgress(Action<ConnectionProbeUpdate> report) : IProgress<ConnectionProbeUpdate>

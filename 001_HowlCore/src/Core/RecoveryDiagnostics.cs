@@ -73,7 +73,7 @@ public sealed class RecoveryDiagnostics
             }
             else if (phase == LifecyclePhase.ServiceStopped) InvalidateLocked();
             if (phase is LifecyclePhase.Stopping or LifecyclePhase.CoreRestarting or
-                LifecyclePhase.Repairing or LifecyclePhase.CoreRestarting) _recovered = false;
+                LifecyclePhase.Repairing) _recovered = false;
             if (phase == LifecyclePhase.CoreRestarting) _restartAt = now;
             if (phase == LifecyclePhase.CoreRunning && _restartAt is { } start && now is { } end)
             {

@@ -53,7 +53,8 @@ public static class ConnectionHealthPresentation {
             HealthState.Checking => Status("checking", cause),
             HealthState.Recovering => Status("recovering", cause),
             HealthState.NoNetwork => Status("no_network", cause),
-            HealthState.RequestsFailed => Status("requests_failed", cause),
+            HealthState.RequestsFailed or HealthState.CurrentTrafficIssue or HealthState.StaleTraffic
+                => Status("requests_failed", cause),
             HealthState.Partial => Status("partial", cause),
             HealthState.CheckUnavailable => Status("check_unavailable", cause),
             HealthState.ProfileProblem => Status("profile_problem", cause),

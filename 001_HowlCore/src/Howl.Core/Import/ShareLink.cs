@@ -1,17 +1,16 @@
-using System.Text;
 using System.Text.Json.Nodes;
 using System.Web;
 
 namespace Howl.Core;
 
-/// <summary>A server share link (<c>vless://</c>, <c>trojan://</c>, <c>ss://</c>) as a complete sing-box profile:
+/// <summary>A server share link (<c>vless://</c>) as a complete sing-box profile:
 /// its node behind the <c>Howl</c> selector, a TUN inbound, and the route ending at the selector.
 /// A link whose options sing-box cannot express is not read (null).</summary>
 internal static class ShareLink
 {
     public static (string Json, string Name)? ToProfile(string link)
     {
-        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri) || uri.Scheme is not ("vless" or "trojan" or "ss")
+        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri) || uri.Scheme != "vless"
             || uri.Host.Length == 0 || uri.Port <= 0 || uri.UserInfo.Length == 0)
             return null;
         var q = HttpUtility.ParseQueryString(uri.Query);
@@ -21,26 +20,13 @@ internal static class ShareLink
         var user = Uri.UnescapeDataString(uri.UserInfo);
         var node = new JsonObject
         {
-            ["type"] = uri.Scheme == "ss" ? "shadowsocks" : uri.Scheme,
+            ["type"] = uri.Scheme,
             ["tag"] = tag, ["server"] = host, ["server_port"] = uri.Port,
         };
-        if (uri.Scheme == "vless")
-        {
-            node["uuid"] = user;
-            if (q["flow"] is { Length: > 0 } flow) node["flow"] = flow;
-        }
-        else if (uri.Scheme == "trojan") node["password"] = user;
-        else
-        {
-            // SIP002: "method:password", base64url-encoded unless it is plain text.
-            var pair = user.Contains(':') ? user : Base64Url(user);
-            var colon = pair?.IndexOf(':') ?? -1;
-            if (colon <= 0 || q["plugin"] is not null) return null;
-            node["method"] = pair![..colon];
-            node["password"] = pair[(colon + 1)..];
-        }
+        node["uuid"] = user;
+        if (q["flow"] is { Length: > 0 } flow) node["flow"] = flow;
 
-        var security = q["security"] ?? (uri.Scheme == "trojan" ? "tls" : "none");
+        var security = q["security"] ?? "none";
         if (security is "tls" or "reality")
         {
             var tls = new JsonObject { ["enabled"] = true, ["server_name"] = q["sni"] ?? host };
@@ -86,11 +72,5 @@ internal static class ShareLink
             ["route"] = new JsonObject { ["final"] = Branding.SelectorTag, ["auto_detect_interface"] = true },
         };
         return (ConfigBuilder.ToJson(profile), tag);
-    }
-
-    private static string? Base64Url(string text)
-    {
-        try { return Encoding.UTF8.GetString(Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/').PadRight((text.Length + 3) / 4 * 4, '='))); }
-        catch (FormatException) { return null; }
     }
 }

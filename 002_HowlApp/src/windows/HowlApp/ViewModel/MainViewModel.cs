@@ -435,7 +435,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         try
         {
             var connected = _state == TunnelState.Connected ||
-                _controller.ServiceLink is ServiceLinkState.Connected or ServiceLinkState.Unsupported;
+                _controller.ServiceLink is ServiceLinkState.Unauthorized or ServiceLinkState.Unavailable;
             if (connected)
             {
                 SetState(TunnelState.Disconnecting);
