@@ -124,13 +124,13 @@ public static class AppEventLog
                 var line = raw.TrimEnd('\r');
                 if (line.Length == 0) continue;
                 /* Every record starts with its own local stamp: a core one keeps sing-box's "+0400 " first, a message of our own gets the same prefix from <see cref="Append"/>. A line without it continues the record above. */
-                var starts = line.StartsWith('+') && line.Length >= StampLen;
+                var starts = line.Length >= StampLen && (line[0] == '+' || line[0] == '-' && char.IsDigit(line[1]));
                 if (starts || records.Count == 0) records.Add((starts ? line[..StampLen] : "", new StringBuilder(line)));
                 else records[^1].Text.Append('\n').Append(line);
             }
         }
         var hidden = hideLocalNoise ? records.RemoveAll(r => IsLocalNoise(r.Text.ToString())) : 0;
-        IEnumerable<(string Key, StringBuilder Text)> ordered = records.OrderBy(r => r.Key, StringComparer.Ordinal);
+        IEnumerable<(string Key, StringBuilder Text)> ordered = records.OrderBy(r => StampTime(r.Key));
         if (maxRecords > 0 && records.Count > maxRecords) ordered = ordered.Skip(records.Count - maxRecords);
         var result = Collapse(ordered);
         if (hidden > 0)
@@ -178,12 +178,13 @@ public static class AppEventLog
         return sb.ToString();
     }
 
-    /// <summary>The date and clock of a record key; <see cref="DateTime.MinValue"/> when the key carries no stamp.</summary>
+    /// <summary>The moment of a record key in UTC (its date and clock less its zone); <see cref="DateTime.MinValue"/> when the key carries no stamp.</summary>
     static DateTime StampTime(string key)
     {
-        if (key.Length < StampLen || !DateTime.TryParseExact(key.Substring(6, 19), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var at))
+        if (key.Length < StampLen || !DateTime.TryParseExact(key.Substring(6, 19), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
+            || !int.TryParse(key.AsSpan(0, 5), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var zone))
             return DateTime.MinValue;
-        return at;
+        return at.AddMinutes(-(zone / 100 * 60 + zone % 100));
     }
 
     /// <summary>A record's first line without its stamp, connection id, addresses and ports — what makes two records "the same kind".</summary>

@@ -11,6 +11,7 @@ public static class SubscriptionLink
         if (s.Contains("://") || s.Contains("sub.html"))           // treat it as a link: take the t= parameter
         {
             int i = s.IndexOf("t=", StringComparison.OrdinalIgnoreCase);
+            while (i > 0 && (char.IsAsciiLetterOrDigit(s[i - 1]) || s[i - 1] is '_' or '-')) i = s.IndexOf("t=", i + 1, StringComparison.OrdinalIgnoreCase);
             if (i < 0) return null;
             s = s[(i + 2)..];
             int end = s.IndexOfAny(['&', '#', ' ']);

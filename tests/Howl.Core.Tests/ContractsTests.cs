@@ -27,6 +27,11 @@ public class ContractsTests
         var old = merged.IndexOf("old core", StringComparison.Ordinal);
         var action = merged.IndexOf("EVENT [test] user action", StringComparison.Ordinal);
         Assert.True(old >= 0 && action > old && merged.IndexOf("new core", StringComparison.Ordinal) > action, merged[..Math.Min(merged.Length, 300)]);
+
+        // A zone west of UTC stamps every record with a minus sign.
+        File.WriteAllText(AppEventLog.PathIn(dir), "-0500 2026-12-11 10:00:00 EVENT [test] later\n-0500 2026-12-11 09:00:00 EVENT [test] earlier\n");
+        merged = AppEventLog.Merged(dir);
+        Assert.True(merged.IndexOf("earlier", StringComparison.Ordinal) < merged.IndexOf("later", StringComparison.Ordinal), merged);
     }
 
     [Fact]

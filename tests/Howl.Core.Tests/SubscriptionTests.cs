@@ -49,5 +49,10 @@ public class SubscriptionTests
 
         await Assert.ThrowsAsync<NoActiveSubscriptionException>(() => session.FetchResultAsync(true));
         Assert.True(session.Info.Empty && session.Unavailable);
+
+        var none = new SubscriptionSession(Directory.CreateTempSubdirectory("howl-sub-").FullName, () => null,
+            new SubscriptionClient(new HttpClient()), SubscriptionCoreValidator.CheckAsync);
+        Assert.False(none.Unavailable);
+        Assert.Null(none.ForApply());
     }
 }

@@ -685,7 +685,9 @@ public sealed class HowlController
 
     private static bool ServiceProcessRunning
     {
-        get { try { return System.Diagnostics.Process.GetProcessesByName("HowlService").Length > 0; }
+        get { try { var processes = System.Diagnostics.Process.GetProcessesByName("HowlService");
+                foreach (var process in processes) process.Dispose();
+                return processes.Length > 0; }
             catch { return false; } }
     }
 

@@ -20,7 +20,7 @@ public static class HowlPaths
         {
             var d = _previewRoot is null
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Howl")
-                : Path.Combine(_previewRoot, "service");
+                : Path.Combine(_previewRoot, "program");
             Directory.CreateDirectory(d);
             return d;
         }

@@ -186,7 +186,7 @@ public sealed partial class SubscriptionSession
 
     public SubscriptionStateInfo Info => SubscriptionState.Info(_directory, _token());
     public bool Unavailable =>
-        _confirmedEmpty == SubscriptionState.Hash(_token()) || Info.Empty;
+        _token() is { } token && _confirmedEmpty == SubscriptionState.Hash(token) || Info.Empty;
 
     public void TokenChanged()
     {

@@ -78,7 +78,7 @@ public static class NativeAuthenticode
             var result = WinVerifyTrust(new IntPtr(-1), ref action, ref data);
             var settings = Marshal.PtrToStructure<SignatureSettings>(settingsPointer);
             string? publicKeySha256 = null;
-            string? timestampAlgorithm = null, fileAlgorithm = null;
+            string? digestAlgorithm = null, fileAlgorithm = null;
             bool ekuMatch = false, acceptedTimestamp = false;
             if (result == 0 && data.State != IntPtr.Zero && ((flags & 1) == 0 || settings.VerifiedIndex == index) &&
                 WTHelperProvDataFromStateData(data.State) is { } provider && provider != IntPtr.Zero &&
@@ -87,7 +87,7 @@ public static class NativeAuthenticode
                 (primarySigner.Type & 16) == 0 && primarySigner.CertificateCount > 0)
             {
                 if (primarySigner.Signer != IntPtr.Zero)
-                    timestampAlgorithm = Marshal.PtrToStringAnsi(Marshal.PtrToStructure<SignerInfoHead>(primarySigner.Signer).HashAlgorithm.Oid);
+                    digestAlgorithm = Marshal.PtrToStringAnsi(Marshal.PtrToStructure<SignerInfoHead>(primarySigner.Signer).HashAlgorithm.Oid);
                 fileAlgorithm = ReadFileDigestOid(provider);
                 if (WTHelperGetProvCertFromChain(signer, 0) is { } certificateElement && certificateElement != IntPtr.Zero)
                 {
@@ -117,7 +117,7 @@ public static class NativeAuthenticode
                         policyChecked, policyStatus.Error);
                 }
             }
-            return (new NativeSignature(result, publicKeySha256, ekuMatch, acceptedTimestamp, timestampAlgorithm, fileAlgorithm), settings.SecondaryCount);
+            return (new NativeSignature(result, publicKeySha256, ekuMatch, acceptedTimestamp, digestAlgorithm, fileAlgorithm), settings.SecondaryCount);
         }
         finally
         {

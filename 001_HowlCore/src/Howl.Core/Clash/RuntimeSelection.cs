@@ -112,6 +112,7 @@ public sealed partial class RuntimeSelection : IClashReliability
         JsonNode? proxies = null;
         try { proxies = await _clash.GetProxiesAsync(ct); }
         catch (HttpRequestException) { }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested) { }
         var leaf = ResolveLeaf(proxies, Group);
         var systemRun = _systemProbe.RunAsync(ct);
         var selected = proxies is null ? HealthFinding.Failure
