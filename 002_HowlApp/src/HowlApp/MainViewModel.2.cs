@@ -103,13 +103,24 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public bool AutostartEnabled
     {
         get => Autostart.IsEnabled();
-        set { try { Autostart.SetEnabled(value); } catch { } Notify(); }
+        set { try { Autostart.SetEnabled(value); } catch (Exception error) { ShowToast(FriendlyError.Describe(error), true); } Notify(); }
     }
 
     public bool AutoConnectEnabled
     {
         get => _controller.Settings.AutoConnect;
-        set { _controller.Settings.AutoConnect = value; _controller.Settings.Save(); Notify(); }
+        set
+        {
+            var oldValue = _controller.Settings.AutoConnect;
+            _controller.Settings.AutoConnect = value;
+            try { _controller.Settings.Save(); }
+            catch (Exception error)
+            {
+                _controller.Settings.AutoConnect = oldValue;
+                ShowToast(FriendlyError.Describe(error), true);
+            }
+            Notify();
+        }
     }
 
     public IReadOnlyList<string> LanguageNames
@@ -126,8 +137,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             if (value < 0 || value >= Loc.Languages.Count) return;
             var lang = Loc.Languages[value];
             if (lang == Loc.Current) return;
+            var oldLanguage = _controller.Settings.Language;
             _controller.Settings.Language = lang;
-            _controller.Settings.Save();
+            try { _controller.Settings.Save(); }
+            catch (Exception error)
+            {
+                _controller.Settings.Language = oldLanguage;
+                Notify();
+                ShowToast(FriendlyError.Describe(error), true);
+                return;
+            }
             Loc.Use(lang);
             LocSource.Current.Refresh();   // rebinds all static Loc.-strings
             NotifyAll();                    // updates data-bound values (status etc.)
@@ -139,8 +158,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         get => _controller.Settings.WatchdogEnabled;
         set
         {
+            var oldValue = _controller.Settings.WatchdogEnabled;
             _controller.Settings.WatchdogEnabled = value;
-            _controller.Settings.Save();
+            try { _controller.Settings.Save(); }
+            catch (Exception error)
+            {
+                _controller.Settings.WatchdogEnabled = oldValue;
+                Notify();
+                ShowToast(FriendlyError.Describe(error), true);
+                return;
+            }
             _ = _controller.PushWatchdogSettingAsync(value, CancellationToken.None);
             if (_controller.ViaService)
             {

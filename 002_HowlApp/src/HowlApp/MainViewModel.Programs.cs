@@ -89,6 +89,7 @@ public sealed partial class MainViewModel
         catch (Exception ex)
         {
             _controller.Settings.SplitPrograms = previous;
+            SetProgramRows((_programRows ?? []).Select(row => row.Entry));
             ShowToast(FriendlyError.Describe(ex), true);
             return;
         }

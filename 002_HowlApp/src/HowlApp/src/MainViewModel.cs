@@ -51,15 +51,15 @@ namespace HowlApp
             var beforeTick = Servers[5].DelayText;
             var clockNotifications = 0;
             var clockAdvanced = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            PropertyChangedEventHandler countClockTick = (_, e) =>
+            System.Collections.Specialized.NotifyCollectionChangedEventHandler countClockTick = (_, e) =>
             {
-                if (e.PropertyName == nameof(ServerRow.DelayText))
+                if (e.NewItems?[0] is ServerRow row && row.Name == before[5] && row.DelayText != beforeTick)
                 {
                     clockNotifications++;
                     clockAdvanced.TrySetResult();
                 }
             };
-            PropertyChanged += countClockTick;
+            Servers.CollectionChanged += countClockTick;
             try
             {
                 await clockAdvanced.Task.WaitAsync(TimeSpan.FromSeconds(4));
@@ -70,7 +70,7 @@ namespace HowlApp
             }
             finally
             {
-                PropertyChanged -= countClockTick;
+                Servers.CollectionChanged -= countClockTick;
             }
             results["DispatcherTimerUpdatesWithoutAnyNewProbeResponse"] =
                 clockNotifications > 0 && Servers[5].DelayText != beforeTick;

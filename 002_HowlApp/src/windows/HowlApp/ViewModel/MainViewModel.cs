@@ -222,8 +222,19 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         set
         {
             // Сохраняем и передаём в сервис.
+            var oldValue = _controller.Settings.KillSwitch;
             _controller.Settings.KillSwitch = value;
-            _controller.Settings.Save();
+            try
+            {
+                _controller.Settings.Save();
+            }
+            catch (Exception error)
+            {
+                _controller.Settings.KillSwitch = oldValue;
+                Notify(nameof(KillSwitchEnabled));
+                ShowToast(FriendlyError.Describe(error), true);
+                return;
+            }
             _ = _controller.PushKillSwitchAsync(value);
             Notify(nameof(KillSwitchEnabled));
         }
@@ -394,7 +405,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             var text = info is null
                 ? Loc.T("exit_ip_label") + ": " + Loc.T("exit_ip_unknown")
                 : Loc.T("exit_ip_label") + ": " + info.Ip + (string.IsNullOrWhiteSpace(info.Country) ? "" : " · " + info.Country);
-            Application.Current?.Dispatcher.Invoke(() => SetExitIp(text));
+            Application.Current?.Dispatcher.Invoke(() => { if (!cts.IsCancellationRequested) SetExitIp(text); });
         }, cts.Token);
     }
 
