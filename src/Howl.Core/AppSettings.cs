@@ -47,7 +47,7 @@ public sealed class AppSettings
     public string DnsCustom { get => (_activePreferences ?? _legacyPreferences).DnsCustom; set => (_activePreferences ?? _legacyPreferences).DnsCustom = value; }
     /// <summary>Fail-safe mode: allow traffic over the tunnel only (block direct-bind leaks).</summary>
     public bool KillSwitch { get; set; }
-    /// <summary>Language override: "" — system, "ru", "en" (see i18n.cs).</summary>
+    /// <summary>Language override: "" — system, or a code from <see cref="Loc.Languages"/>.</summary>
     public string Language { get; set; } = "";
     public bool RussiaDirect { get => (_activePreferences ?? _legacyPreferences).RussiaDirect; set => (_activePreferences ?? _legacyPreferences).RussiaDirect = value; }
     public string ImportedConfig { get; set; } = "";

@@ -543,7 +543,7 @@ public sealed class HowlController
     // Общая настройка конфигурации и запуск конкретного подключения.
     private async Task LaunchAsync(JsonObject root, string secret, bool planned, CancellationToken ct)
     {
-        int clashPort = ViaService ? 39280 : 39281;
+        int clashPort = ViaService ? Branding.ClashPort : Branding.LocalClashPort;
         ConfigBuilder.InjectClashApi(root, clashPort, secret);
 
         var logDir = LogDir;
@@ -597,7 +597,7 @@ public sealed class HowlController
         }
         else
         {
-            ConfigBuilder.UseSocksInbound(root, 32080);
+            ConfigBuilder.UseSocksInbound(root, Branding.LocalSocksPort);
             StartLocal(ConfigBuilder.ToJson(root), checkFirst: planned);
             // Запоминаем процесс этой попытки, чтобы при отмене остановить именно его.
             if (_startupAttempt is not null) _startupLocalOwner = _localCore;
@@ -1017,8 +1017,8 @@ public sealed class HowlController
     {
         var secret = Settings.LastClashSecret;
         if (string.IsNullOrEmpty(secret)) return;
-        var adopt = Clash is null || !Clash.Matches(39280, secret);
-        if (adopt) Clash = new ClashApiClient(39280, secret, "127.0.0.1");
+        var adopt = Clash is null || !Clash.Matches(Branding.ClashPort, secret);
+        if (adopt) Clash = new ClashApiClient(Branding.ClashPort, secret, "127.0.0.1");
     }
 
     private void StartLocal(string configJson, bool checkFirst = false)

@@ -91,9 +91,9 @@ public static class NodeSites
     /// <summary>A label a node was given in its own configuration, as opposed to one the user typed.</summary>
     public static string Label(string tag)
     {
-        var unsafeIndex = tag.LastIndexOf(" · ", StringComparison.Ordinal);
-        if (unsafeIndex <= 0) return "";
-        var head = tag[..unsafeIndex];
+        var separator = tag.LastIndexOf(" · ", StringComparison.Ordinal);
+        if (separator <= 0) return "";
+        var head = tag[..separator];
         // The flag and the numbering in front are ours: what is worth showing is the name
         // that came with the node.
         var start = 0;

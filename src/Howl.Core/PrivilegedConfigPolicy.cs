@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace Howl.Core;
 
-/// <summary>Admission contract for configuration delivered to privileged Sing-box ProcessStart.</summary>
+/// <summary>Admission contract for configuration delivered to the privileged sing-box process.</summary>
 public static class PrivilegedConfigPolicy
 {
     static readonly HashSet<string> RootKeys = Words("log inbounds outbounds endpoints dns route experimental");
@@ -83,7 +83,7 @@ public static class PrivilegedConfigPolicy
         root["log"] = new JsonObject { ["level"] = "warn", ["timestamp"] = true, ["output"] = Path.Combine(trustedDirectory, "howl-core.log") };
         root["experimental"] = new JsonObject
         {
-            ["clash_api"] = new JsonObject { ["external_controller"] = $"127.0.0.1:{39280}", ["secret"] = secret },
+            ["clash_api"] = new JsonObject { ["external_controller"] = $"127.0.0.1:{Branding.ClashPort}", ["secret"] = secret },
             ["cache_file"] = new JsonObject { ["enabled"] = true, ["path"] = Path.Combine(trustedDirectory, SelectionCacheName(root)) }
         };
         foreach (var key in new[] { "outbounds", "endpoints", "dns", "route" })

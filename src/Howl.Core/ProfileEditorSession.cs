@@ -70,7 +70,7 @@ public sealed class ProfileEditorSession
     public static void ValidateJson(string raw)
     {
         if (string.IsNullOrWhiteSpace(raw) ||
-            System.Text.Encoding.UTF8.GetByteCount(raw) > 2097152)
+            System.Text.Encoding.UTF8.GetByteCount(raw) > SubscriptionProfile.MaxBytes)
             throw new ProfileEditorException("editor_invalid_json");
         try
         {

@@ -168,7 +168,7 @@ public sealed partial class SubscriptionSession
     private readonly object _previewSync = new();
     private long _generation;
     private long _previewGeneration;
-    private (string Token, string Raw)? _preview;
+    private (string TokenHash, string RawHash)? _preview;
     private string? _confirmedEmpty;
     public bool UsedFallback { get; private set; }
 
@@ -243,8 +243,8 @@ public sealed partial class SubscriptionSession
         lock (_previewSync)
         {
             var matches = _preview is { } preview &&
-                preview.Token == SubscriptionState.Hash(token) &&
-                preview.Raw == SubscriptionState.Hash(raw);
+                preview.TokenHash == SubscriptionState.Hash(token) &&
+                preview.RawHash == SubscriptionState.Hash(raw);
             if (!matches) throw new SubscriptionProfileException();
             SubscriptionState.Receive(_directory, token, raw);
             _preview = null;

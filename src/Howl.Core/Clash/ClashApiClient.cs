@@ -67,10 +67,10 @@ public sealed class ClashApiClient
         var expected = await NowAsync(group, ct) ?? "";
         var delay = Reliability is { } probe ? await probe.ProbeAsync(name, 0, ct) : await MeasureAsync(name, PreflightTimeoutMs, ct);
         if (delay <= 0) throw new IOException(Loc.T("switch_no_response"));
-        Current(stillCurrent);
+        EnsureCurrent(stillCurrent);
         if (Reliability is { } reliability) await reliability.SelectAsync(group, name, manual, expected, ct, originalGuard);
         else await PutAsync(group, name, ct);
-        Current(stillCurrent);
+        EnsureCurrent(stillCurrent);
         if (await NowAsync(group, ct) != name) throw new IOException(Loc.T("switch_unavailable"));
     }
 
@@ -146,7 +146,7 @@ public sealed class ClashApiClient
         response.EnsureSuccessStatusCode();
     }
 
-    private static void Current(Func<bool> stillCurrent)
+    private static void EnsureCurrent(Func<bool> stillCurrent)
     {
         if (!stillCurrent()) throw new OperationCanceledException();
     }

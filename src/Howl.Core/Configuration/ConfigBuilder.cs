@@ -96,7 +96,7 @@ public static class ConfigBuilder {
 
     /// <summary>
     /// Keeps private-network traffic (router admin pages, printers, NAS) working while the tunnel
-    /// is up (#55). Howl-owned and applied at config build, so it survives every subscription
+    /// is up. Howl-owned and applied at config build, so it survives every subscription
     /// update. The private ranges go into the TUN inbound's route_exclude_address, skipping any
     /// range the TUN's own IPv4 address sits in.
     /// </summary>
@@ -126,7 +126,7 @@ public static class ConfigBuilder {
     }
 
     /// <summary>
-    /// Bypasses the tunnel for split-tunnel domains (#17): a direct outbound plus a
+    /// Bypasses the tunnel for split-tunnel domains: a direct outbound plus a
     /// route rule for each domain and its subdomains. Howl-owned and re-applied on every config
     /// build, so a subscription update can't strip it.
     /// </summary>
@@ -193,7 +193,7 @@ public static class ConfigBuilder {
         };
 
     /// <summary>
-    /// Points the profile's remote DNS at the chosen server (#17). The profile's own resolver (often
+    /// Points the profile's remote DNS at the chosen server. The profile's own resolver (often
     /// Cloudflare, which has no ECS) has been seen returning IPs for the wrong country, so a dead
     /// UK node "worked" through a stray DE result. No-op without a dns-remote server.
     /// </summary>
@@ -257,7 +257,7 @@ public static class ConfigBuilder {
 
     /// <summary>
     /// Routes traffic from the named programs out the direct outbound, bypassing the tunnel
-    /// (#54) - the reliable way to keep a VPN-banning app (a Russian bank, say) working when the
+    /// - the reliable way to keep a VPN-banning app (a Russian bank, say) working when the
     /// tunnel is active: the app resolves and connects from the real network.
     /// Howl-owned and applied at config build, so it survives subscription updates; sing-box's
     /// process_path_regex matcher does the matching.

@@ -20,8 +20,7 @@ public static class SelectionPreferenceFile
             {
                 using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    var buffer = Encoding.UTF8.GetBytes(content);
-                    stream.Write(buffer);
+                    stream.Write(Encoding.UTF8.GetBytes(content));
                     stream.Flush(true);
                 }
                 File.Move(temp, path, true);

@@ -46,7 +46,7 @@ public sealed class SelectionPreferences
             if (!accepted || !intent.IsLocal || !ValidScope(intent.Scope) || !ValidText(intent.Target)) return PreferenceWriteResult.Rejected;
             if (!ReferenceEquals(intent, _latestLocal) || !Current(originalCurrentGuard) || !ReferenceEquals(intent, _latestLocal)) return PreferenceWriteResult.Stale;
             var (status, profiles) = Load();
-            if (Writable(status) is { } unavailable) return unavailable;
+            if (Unwritable(status) is { } unavailable) return unavailable;
 
             var profileId = Canonical(intent.Scope.ProfileId)!;
             if (ReferenceEquals(intent, _savedIntent)) return profiles.TryGetValue(profileId, out var selectors) && selectors.GetValueOrDefault(intent.Scope.Selector) == _savedPreference && Current(originalCurrentGuard) && ReferenceEquals(intent, _latestLocal) ? PreferenceWriteResult.Saved : PreferenceWriteResult.Stale;
@@ -71,7 +71,7 @@ public sealed class SelectionPreferences
         {
             if (!deletedSuccessfully || Canonical(profileId) is not { } key) return PreferenceWriteResult.Rejected;
             var (status, profiles) = Load();
-            if (Writable(status) is { } unavailable) return unavailable;
+            if (Unwritable(status) is { } unavailable) return unavailable;
             if (!profiles.Remove(key)) return PreferenceWriteResult.NotFound;
             var result = Save(profiles, () => originalCurrentGuard is null || Current(originalCurrentGuard));
             if (result != PreferenceWriteResult.Saved) return result;
@@ -84,7 +84,7 @@ public sealed class SelectionPreferences
     {
         try { return guard(); } catch { return false; }
     }
-    private static PreferenceWriteResult? Writable(PreferenceStoreStatus status) => status is PreferenceStoreStatus.Corrupt or PreferenceStoreStatus.UnsupportedVersion ? PreferenceWriteResult.ReadOnly : status == PreferenceStoreStatus.ReadFailed ? PreferenceWriteResult.ReadFailed : null;
+    private static PreferenceWriteResult? Unwritable(PreferenceStoreStatus status) => status is PreferenceStoreStatus.Corrupt or PreferenceStoreStatus.UnsupportedVersion ? PreferenceWriteResult.ReadOnly : status == PreferenceStoreStatus.ReadFailed ? PreferenceWriteResult.ReadFailed : null;
     private PreferenceWriteResult Save(Dictionary<string, Dictionary<string, SelectionPreference>> profiles, Func<bool> guard)
     {
         var json = JsonSerializer.Serialize(new { version = 1, profiles }, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });

@@ -157,7 +157,7 @@ public sealed class SubscriptionClient
             resp.EnsureSuccessStatusCode();
             // Подписка обычно занимает единицы килобайт; локальный лимит держит память ограниченной
             // на бесконечном или подменённом ответе.
-            if (resp.Content.Headers.ContentLength > 2 * 1024 * 1024)
+            if (resp.Content.Headers.ContentLength > SubscriptionProfile.MaxBytes)
                 throw new SubscriptionProfileException();
             await using var stream = await resp.Content.ReadAsStreamAsync(readCt);
             using var body = new MemoryStream();
@@ -165,7 +165,7 @@ public sealed class SubscriptionClient
             int read;
             while ((read = await stream.ReadAsync(buffer, readCt)) > 0)
             {
-                if (body.Length + read > 2 * 1024 * 1024)
+                if (body.Length + read > SubscriptionProfile.MaxBytes)
                     throw new SubscriptionProfileException();
                 await body.WriteAsync(buffer.AsMemory(0, read), readCt);
             }

@@ -12,8 +12,7 @@ public static class ProfileDraftTools
         ct.ThrowIfCancellationRequested();
         if (query.Length == 0)
             return [];
-        var draftBytes = System.Text.Encoding.UTF8.GetByteCount(draft);
-        if (draftBytes > 2097152)
+        if (System.Text.Encoding.UTF8.GetByteCount(draft) > SubscriptionProfile.MaxBytes)
             throw new ProfileEditorException("editor_invalid_json");
         var matches = new List<TextSpan>();
         var offset = 0;
@@ -83,7 +82,7 @@ public static class ProfileDraftTools
     {
         private void CheckCount(int count)
         {
-            if (Position + count > 2097152L)
+            if (Position + count > SubscriptionProfile.MaxBytes)
                 throw new ProfileEditorException("editor_invalid_json");
         }
 

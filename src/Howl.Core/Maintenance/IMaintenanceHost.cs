@@ -6,7 +6,7 @@ namespace Howl.Core;
 
 /// <summary>
 /// What the maintenance loop needs from the running service that owns the proxy —
-/// subscription access, node pool, core and traffic — which lives in Howl.App (for
+/// subscription access, node pool, core and traffic — which lives in HowlApp (for
 /// the Desktop build, its sing-box runtime and tray). A contract, not a Program
 /// service call: Core cannot depend on App. One implementation per shell: tray wraps
 /// its CoreHost; the service hosts a sing-box instance of its own. Each shell knows
