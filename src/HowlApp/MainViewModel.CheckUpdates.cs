@@ -266,10 +266,10 @@ namespace HowlApp
             _pendingUpdate = TestUpdate("99.0.0");
             await InstallUpdateAsync(_ => Task.FromResult<UpdateInfo?>(TestUpdate("99.0.0")),
                 (_, _, _) => throw new SignatureVerificationException(SignatureFailure.Revoked), () => true);
-            checks["Merged S1 failure remains localized and retryable"] = HasUpdate && !UpdateBusy &&
+            checks["Signature failure remains localized and retryable"] = HasUpdate && !UpdateBusy &&
                 UpdateStatus == Loc.T("update_signature_revoked");
             Loc.Use("de");
-            checks["Merged S1 failure follows changed GUI language"] = UpdateStatus == Loc.T("update_signature_revoked");
+            checks["Signature failure follows changed GUI language"] = UpdateStatus == Loc.T("update_signature_revoked");
             Loc.Use("ru");
             var checksCount = 0;
             await InstallUpdateAsync(_ => { checksCount++; return Task.FromResult<UpdateInfo?>(checksCount == 2 ? TestUpdate("99.0.2") : TestUpdate("99.0.0")); },

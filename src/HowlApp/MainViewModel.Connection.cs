@@ -20,7 +20,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         get => _dnsChoice ?? (Array.IndexOf(DnsModes, _controller.Settings.DnsMode) is var i && i < 0
             ? Array.IndexOf(DnsModes, "custom")   // своя строка в настройках
-            : Array.IndexOf(DnsModes, _controller.Settings.DnsMode));
+            : i);
         set
         {
             if (value < 0 || value >= DnsModes.Length) return;
@@ -44,8 +44,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private async Task SaveDnsAsync()
     {
         var oldMode = _controller.Settings.DnsMode;
-        var choice = DnsChoiceIndex;
-        var tag = DnsModes[choice];
+        var tag = DnsModes[DnsChoiceIndex];
         if (tag == "custom")
         {
             var raw = DnsCustomInput.Trim();
@@ -578,7 +577,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             }
         }
         }
-        finally { cts?.Dispose(); }
+        finally { cts.Dispose(); }
     }
 
     public string SoftSwitchStatus { get; private set; } = "";
@@ -650,7 +649,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     // Системный прокси Windows на локальный порт; прежние настройки сохраняются для восстановления.
     private void EnableSystemProxy()
     {
-        var saved = SystemProxy.Enable(32080);
+        var saved = SystemProxy.Enable(Branding.LocalSocksPort);
         var s = _controller.Settings;
         s.ProxyWasEnabled = saved?.Enabled ?? false;
         s.ProxyWasServer = saved?.Server ?? "";

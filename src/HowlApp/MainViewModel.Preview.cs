@@ -208,7 +208,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 _diagnosticReport = new DiagnosticReport(
                     "1.0.30", "1.14.0-lx.29", "service", "DE / node-9A0BC123",
                     "VLESS", true, false, DateTimeOffset.UtcNow,
-                    new[] { 180, 192, 185 }, new DownloadSample("ok", 1_048_576, 650),
+                    new[] { 180, 192, 185 }, new DownloadSample("ok", ConnectionDiagnostics.DownloadLimit, 650),
                     new DiagnosticEvents(2, 1, 0, 40, null, null));
                 DiagnosticsText = DiagnosticsSummary(_diagnosticReport);
                 break;

@@ -363,8 +363,8 @@ public sealed partial class MainViewModel
             var state = selected.IsHowl ? _controller.SubscriptionInfo
                 : new SubscriptionStateInfo(selected.ReceivedAt, selected.AppliedAt,
                     selected.Config != selected.AppliedConfig, false);
-            var text = state.AppliedAt is { } ok
-                ? Loc.T("sub_applied_at", ok.LocalDateTime.ToString("dd.MM HH:mm"))
+            var text = state.AppliedAt is { } appliedAt
+                ? Loc.T("sub_applied_at", appliedAt.LocalDateTime.ToString("dd.MM HH:mm"))
                 : Loc.T("profiles_no_reserve");
             if (state.Empty) text += " · " + Loc.T("sub_empty_confirmed");
             if (state.Pending) text += " · " + Loc.T("sub_pending_apply");

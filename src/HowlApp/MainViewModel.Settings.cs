@@ -60,7 +60,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var s = _controller.Settings;
         if (!s.ProxyIsOurs) return;
         if (_state == TunnelState.Connected && !_controller.ViaService) return;
-        if (!SystemProxy.PointsToUs(32080))
+        if (!SystemProxy.PointsToUs(Branding.LocalSocksPort))
         {
             s.ProxyIsOurs = false;
             s.Save();
@@ -397,8 +397,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private void OpenLogFolder()
     {
         // Select the first existing log file; otherwise open the user data folder.
-        var candidates = LogCandidates();
-        foreach (var f in candidates)
+        foreach (var f in LogCandidates())
             if (File.Exists(f)) { Process.Start("explorer.exe", "/select,\"" + f + "\""); return; }
         Process.Start("explorer.exe", HowlPaths.UserDataDir);
     }

@@ -20,7 +20,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _watchdog = new Core.ConnectivityWatchdog(
             // Переключение на самый быстрый узел.
             ct => _controller.SwitchToFastestAsync(ct),
-            msg => { Notify("CoreLogInfo"); },
+            msg => { Notify(nameof(CoreLogInfo)); },
             // Байты трафика.
             async ct => await _controller.TrafficTotalsAsync(ct),
             ct => _controller.SwitchNodeAsync(ct),

@@ -41,5 +41,5 @@ internal sealed class MaintenanceHost(
     public Task<bool> RestartCoreAsync(CancellationToken ct) =>
         exclusive(() => controller.RestartSameConfigAsync(ct));
     public string NetworkIdentity() => Howl.Core.NetworkIdentity.Current();
-    public void Log(string message) => Howl.Core.AppEventLog.Log("профилактика", message);
+    public void Log(string message) => AppEventLog.Log("профилактика", message);
 }

@@ -221,14 +221,14 @@ internal static class QrImportChecks
             ];
             foreach (BitmapEncoder encoder in encoders)
             {
-                string format = Path.Combine(root, encoder.GetType().Name + ".image");
+                string imagePath = Path.Combine(root, encoder.GetType().Name + ".image");
                 encoder.Frames.Add(BitmapFrame.Create(image));
-                using (FileStream output = File.Create(format))
+                using (FileStream output = File.Create(imagePath))
                     encoder.Save(output);
-                Check(encoder.GetType().Name, QrImageReader.ReadFile(format) == Link);
-                using FileStream distinct = new(format, FileMode.Open,
+                Check(encoder.GetType().Name, QrImageReader.ReadFile(imagePath) == Link);
+                using FileStream exclusive = new(imagePath, FileMode.Open,
                     FileAccess.ReadWrite, FileShare.None);
-                Check(encoder.GetType().Name + "FileReleased", distinct.Length > 0);
+                Check(encoder.GetType().Name + "FileReleased", exclusive.Length > 0);
             }
 
             CheckFailure("DifferentCodesRejected",
@@ -289,22 +289,19 @@ internal static class QrImportChecks
                 Kind: ImportKind.Howl,
                 Token: Token
             });
-            ImportOutcome? vless = await UniversalImport.TryImportAsync(
-                QrImageReader.ReadBitmap(Image(Vless)));
-            ImportOutcome foreign = vless!;
+            ImportOutcome foreign = (await UniversalImport.TryImportAsync(
+                QrImageReader.ReadBitmap(Image(Vless))))!;
             await SubscriptionCoreValidator.CheckAsync(foreign.ConfigJson);
             Check("VlessProfileAcceptedByRealCore",
                 foreign.Kind == ImportKind.EditableProfile);
-            ImportOutcome? json = await UniversalImport.TryImportAsync(
-                QrImageReader.ReadBitmap(Image(Raw)));
-            ImportOutcome rawProfile = json!;
+            ImportOutcome rawProfile = (await UniversalImport.TryImportAsync(
+                QrImageReader.ReadBitmap(Image(Raw))))!;
             await SubscriptionCoreValidator.CheckAsync(rawProfile.ConfigJson);
             Check("JsonProfileAcceptedByRealCore",
                 rawProfile.Kind == ImportKind.EditableProfile);
-            ImportOutcome? invalid = await UniversalImport.TryImportAsync(
+            ImportOutcome invalidProfile = (await UniversalImport.TryImportAsync(
                 QrImageReader.ReadBitmap(Image(
-                    "{\"outbounds\":[{\"type\":\"fictional-invalid-qr-node\"}]}")));
-            ImportOutcome invalidProfile = invalid!;
+                    "{\"outbounds\":[{\"type\":\"fictional-invalid-qr-node\"}]}"))))!;
             try
             {
                 await SubscriptionCoreValidator.CheckAsync(invalidProfile.ConfigJson);
