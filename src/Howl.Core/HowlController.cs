@@ -81,12 +81,12 @@ public sealed class HowlController
     // прежняя сессия больше не получает токен.
     private void BindProfileSession()
     {
-        _profiles?.TokenChanged();
+        _subscriptionSession?.TokenChanged();
         var selectedId = Catalog.Selected?.Id;
         var directory = Catalog.Selected is { } selected
             ? ProfileCatalog.DirectoryIn(HowlPaths.UserDataDir, selected)
             : HowlPaths.UserDataDir;
-        _profiles = new SubscriptionSession(directory,
+        _subscriptionSession = new SubscriptionSession(directory,
             () => Catalog.Selected?.Id == selectedId ? Settings.Token : "", _subscription,
             SubscriptionCoreValidator.CheckAsync);
     }
@@ -180,7 +180,7 @@ public sealed class HowlController
         ValidateProfileImportContext(expected);
         await RequireStoppedAsync();
         ct.ThrowIfCancellationRequested();
-        var raw = await _profiles.PreviewAsync(token, ct);
+        var raw = await _subscriptionSession.PreviewAsync(token, ct);
         ct.ThrowIfCancellationRequested();
         ValidateProfileImportContext(expected);
         var current = Catalog.Items.FirstOrDefault(p => p.Token == token);
@@ -290,14 +290,14 @@ public sealed class HowlController
     {
         if (string.IsNullOrEmpty(Settings.Token)) throw new InvalidOperationException(
             Loc.T("err_no_token"));
-        var raw = await _profiles.FetchAsync(false, ct);
+        var raw = await _subscriptionSession.FetchAsync(false, ct);
         AppEventLog.Log("подписка", $"получена и проверена вручную: локаций {SubscriptionCache.CountLocations(raw)}; применение отдельно");
         return SubscriptionCache.CountLocations(raw);
     }
 
     private async Task<string> FetchSubscriptionAsync(CancellationToken ct)
     {
-        var result = await _profiles.FetchResultAsync(true, ct, TimeSpan.FromSeconds(3));
+        var result = await _subscriptionSession.FetchResultAsync(true, ct, TimeSpan.FromSeconds(3));
         UsedCachedSubscription = result.UsedFallback;
         SubscriptionFallback = result.Reason;
         if (UsedCachedSubscription)
@@ -313,7 +313,7 @@ public sealed class HowlController
         catch { AppEventLog.Log("профиль", "соединение запущено; сохранить рабочий резерв не удалось"); }
     }
 
-    private SubscriptionSession _profiles;
+    private SubscriptionSession _subscriptionSession;
 
     private const int MeasureTimeoutMs = 6000;
     private const int ConfirmDelayMs = 2000;
@@ -392,9 +392,9 @@ public sealed class HowlController
         await _service.SetKillSwitchAsync(enabled, ct);
     }
 
-    public DateTimeOffset? SubscriptionUpdatedAt => _profiles.Info.ReceivedAt;
-    public SubscriptionStateInfo SubscriptionInfo => _profiles.Info;
-    public bool SubscriptionUnavailable => _profiles.Unavailable;
+    public DateTimeOffset? SubscriptionUpdatedAt => _subscriptionSession.Info.ReceivedAt;
+    public SubscriptionStateInfo SubscriptionInfo => _subscriptionSession.Info;
+    public bool SubscriptionUnavailable => _subscriptionSession.Unavailable;
     public bool UsedCachedSubscription { get; private set; }
     public SubscriptionFallbackReason SubscriptionFallback { get; private set; } =
         SubscriptionFallbackReason.None;
@@ -413,15 +413,13 @@ public sealed class HowlController
         JsonObject root;
         if (!string.IsNullOrWhiteSpace(Settings.ImportedConfig))
         {
-            var raw = await ImportedForConnectAsync(ct);
-            subscriptionRaw = raw;
-            root = ConfigBuilder.Parse(raw);
+            subscriptionRaw = await ImportedForConnectAsync(ct);
+            root = ConfigBuilder.Parse(subscriptionRaw);
         }
         else
         {
-            var raw = await FetchSubscriptionAsync(ct);
-            subscriptionRaw = raw;
-            root = ConfigBuilder.Parse(raw);
+            subscriptionRaw = await FetchSubscriptionAsync(ct);
+            root = ConfigBuilder.Parse(subscriptionRaw);
         }
 
         // Секрет clash-api генерируется на каждое подключение. Иначе процесс от
@@ -443,14 +441,14 @@ public sealed class HowlController
         {
             if (Settings.Token != sourceToken)
                 throw new SubscriptionChangedException();
-            _profiles.EnsureForApply(subscriptionRaw, UsedCachedSubscription);
+            _subscriptionSession.EnsureForApply(subscriptionRaw, UsedCachedSubscription);
         }
         await LaunchAsync(root, secret, planned: false, ct);
         await ConfirmStartupExitAsync(ct);
         if (subscriptionRaw is not null)
         {
             if (Catalog.Selected is { IsHowl: true })
-                _profiles.MarkApplied(subscriptionRaw, sourceToken, true);
+                _subscriptionSession.MarkApplied(subscriptionRaw, sourceToken, true);
             else
                 MarkImportedApplied(subscriptionRaw);
         }
@@ -458,14 +456,14 @@ public sealed class HowlController
 
     private async Task ApplySubscriptionCoreAsync(string raw, CancellationToken ct = default)
     {
-        _profiles.EnsureForApply(raw, false);
+        _subscriptionSession.EnsureForApply(raw, false);
         var sourceToken = Settings.Token;
         var root = ConfigBuilder.Parse(raw);
         // Применение в уже активной сессии: тот же секрет clash-api и та же
         // служба, те же проверка ядра перед подменой рабочего конфига и
         // остановка предыдущего экземпляра — вся остальная логика подключения.
         await LaunchAsync(root, SessionSecret(), planned: true, ct);
-        _profiles.MarkApplied(raw, sourceToken, true);
+        _subscriptionSession.MarkApplied(raw, sourceToken, true);
     }
 
     /// <summary>
@@ -513,16 +511,16 @@ public sealed class HowlController
     {
         var own = string.IsNullOrWhiteSpace(Settings.ImportedConfig);
         var sourceToken = Settings.Token;
-        if (own && _profiles.Unavailable) throw new NoActiveSubscriptionException();
-        var source = own ? _profiles.ForApply() ?? await FetchSubscriptionAsync(ct)
+        if (own && _subscriptionSession.Unavailable) throw new NoActiveSubscriptionException();
+        var source = own ? _subscriptionSession.ForApply() ?? await FetchSubscriptionAsync(ct)
             : Settings.ImportedConfig!;
         if (own)
         {
             if (sourceToken != Settings.Token) throw new SubscriptionChangedException();
-            _profiles.EnsureForApply(source, false);
+            _subscriptionSession.EnsureForApply(source, false);
         }
         await LaunchAsync(ConfigBuilder.Parse(source), SessionSecret(), planned: true, ct);
-        if (own) _profiles.MarkApplied(source, sourceToken, true);
+        if (own) _subscriptionSession.MarkApplied(source, sourceToken, true);
         else MarkImportedApplied(source);
         AppEventLog.Log("настройки", "применены с перезапуском ядра; сессия сторожа сохранена");
     }
@@ -530,7 +528,7 @@ public sealed class HowlController
     /// <summary>Загружает и проверяет подписку без применения: диалог профиля
     /// показывает серверы кандидата до подключения.</summary>
     public Task<string> FetchSubscriptionForTokenAsync(
-        string token, CancellationToken ct = default) => _profiles.PreviewAsync(token, ct);
+        string token, CancellationToken ct = default) => _subscriptionSession.PreviewAsync(token, ct);
 
     /// <summary>Текущий секрет clash-api. Если он ещё неизвестен, создаётся
     /// новый; известный переиспользуется, чтобы клиент оставался совместим
@@ -612,8 +610,7 @@ public sealed class HowlController
 
     private async Task AdoptClashAsync(int port, string secret, CancellationToken ct)
     {
-        var adopt = Clash is null || !Clash.Matches(port, secret);
-        if (adopt) Clash = _clashFactory(port, secret);
+        if (Clash is null || !Clash.Matches(port, secret)) Clash = _clashFactory(port, secret);
         var clash = Clash!;
         if (ViaService)
         {
@@ -630,14 +627,14 @@ public sealed class HowlController
     }
 
     public Task<string> FetchFreshSubscriptionAsync(CancellationToken ct = default) =>
-        _profiles.FetchAsync(false, ct);
+        _subscriptionSession.FetchAsync(false, ct);
 
     public void SaveSubscription(string raw)
     {
         try
         {
-            _profiles.EnsureForApply(raw, false);
-            _profiles.MarkApplied(raw, Settings.Token, true);
+            _subscriptionSession.EnsureForApply(raw, false);
+            _subscriptionSession.MarkApplied(raw, Settings.Token, true);
         }
         catch (SubscriptionChangedException)
         {
@@ -648,7 +645,7 @@ public sealed class HowlController
 
     /// <summary>Сравнивает полученную копию с уже показанной.</summary>
     public void ConfirmEquivalentSubscription(string raw) =>
-        _profiles.ConfirmEquivalent(raw);
+        _subscriptionSession.ConfirmEquivalent(raw);
 
     // ---------- Служба ----------
 
@@ -867,9 +864,9 @@ public sealed class HowlController
     {
         if (Clash is not { } clash) return ("", false);
         var map = (await clash.GetProxiesAsync(ct))?["proxies"] as JsonObject;
-        var compact = (map?["Howl"] as JsonObject)?["now"]?.GetValue<string>() ?? "";
-        if (compact != "auto")
-            return (compact, false);
+        var current = (map?["Howl"] as JsonObject)?["now"]?.GetValue<string>() ?? "";
+        if (current != "auto")
+            return (current, false);
         return ((map?["auto"] as JsonObject)?["now"]
             ?.GetValue<string>() ?? "", true);
     }
@@ -932,7 +929,7 @@ public sealed class HowlController
                 name, MeasureTimeoutMs, token),
             async (name, token) => (int)await clash.GetDelayAsync(
                 name, ClashApiClient.ProbeUrls[0], ConfirmTimeoutMs, token),
-            TimeSpan.FromMilliseconds(2000), progress, ct);
+            TimeSpan.FromMilliseconds(ConfirmDelayMs), progress, ct);
     }
 
     /// <summary>
@@ -1017,8 +1014,7 @@ public sealed class HowlController
     {
         var secret = Settings.LastClashSecret;
         if (string.IsNullOrEmpty(secret)) return;
-        var adopt = Clash is null || !Clash.Matches(Branding.ClashPort, secret);
-        if (adopt) Clash = new ClashApiClient(Branding.ClashPort, secret, "127.0.0.1");
+        if (Clash is null || !Clash.Matches(Branding.ClashPort, secret)) Clash = new ClashApiClient(Branding.ClashPort, secret, "127.0.0.1");
     }
 
     private void StartLocal(string configJson, bool checkFirst = false)
