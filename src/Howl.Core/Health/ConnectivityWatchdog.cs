@@ -74,7 +74,7 @@ public sealed class ConnectivityWatchdog(Func<CancellationToken, Task> switchToF
                 network = now;
                 _policy.Reset();
                 resetCarousel();
-                Log("сеть сменилась, перебор серверов начат заново");
+                Log("сеть сменилась, перебор серверов начат заново", "сеть");
                 return;
             }
             var before = traffic;
@@ -94,9 +94,9 @@ public sealed class ConnectivityWatchdog(Func<CancellationToken, Task> switchToF
         }
     }
 
-    private void Log(string message)
+    private void Log(string message, string category = "сторож")
     {
-        AppEventLog.Log("watchdog", message);
+        AppEventLog.Log(category, message);
         log(message);
     }
 }
